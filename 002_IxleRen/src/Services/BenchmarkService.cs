@@ -36,6 +36,9 @@ public sealed record BenchmarkResult(
     };
 }
 
+/// <summary>Один показатель прогона: подпись (исходный текст), значение, единица и направление «лучше».</summary>
+public sealed record BenchmarkMetric(string Title, double Value, string Unit, bool LowerIsBetter);
+
 /// <summary>Ход прогона для экрана: процент (0‑100) и подпись текущего теста.</summary>
 public sealed record BenchmarkProgress(int Percent, string Label);
 

@@ -224,8 +224,10 @@ public static class UiAnimation
             return;
         }
 
-        // With offsetY 0 there is only a fade, plus a slight 0.985 to 1 zoom when withScale is
-        // true.
+        // PrepareWindowOpen left the local Opacity at 0; the fade (FillBehavior.Stop) returns to
+        // the local value when it ends, so that value must be 1. With offsetY 0 there is only a
+        // fade, plus a slight 0.985 to 1 zoom when withScale is true.
+        content.Opacity = 1;
         FadeSlideIn(content, offsetY: 0, durationMs: durationMs, fromOpacity: 0, fromScale: withScale ? 0.985 : 1.0);
     }
 

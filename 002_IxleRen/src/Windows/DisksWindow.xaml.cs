@@ -49,7 +49,7 @@ public partial class DisksWindow : Window
         // the progress ring while drives are read.
         Loaded += async (_, _) =>
         {
-            UiAnimation.AnimateWindowOpen(this, fromMonitor: true, durationMs: 240);
+            UiAnimation.AnimateWindowOpen(this, withScale: true, durationMs: 240);
             await ReloadAsync();
         };
     }
