@@ -321,7 +321,11 @@ public static class OverlayService
                 Index: i + 1,
                 UtilizationPercent: Math.Round(u, 0),
                 TempC: null,
-                VramUsedMb: vram > 0 ? vram : null));
+                VramUsedMb: vram > 0 ? vram : null,
+                VramTotalMb: null,
+                CoreClockMhz: null,
+                MemClockMhz: null,
+                PowerWatts: null));
         }
         return gpus.ToArray();
     }
@@ -688,8 +692,8 @@ public static class OverlayService
                     RamUsedGb: ramUsedGb,
                     RamTotalGb: ramTotalGb,
                     RamPercent: ramPct,
-                    PerCoreCpuPercent: perCoreCpu,
-                    Gpus: gpus,
+                    CpuCoreLoads: perCoreCpu,
+                    GpuDetails: gpus,
                     FramerateHistory: needPerCore && cfg.ShowFramerateGraph ? fpsSnap.FramerateHistory : null);
 
                 _lastSnapshot = snap;

@@ -1,0 +1,105 @@
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Controls;
+using IxleRen.Pages;
+using IxleRen.Services;
+
+namespace IxleRen
+{
+    // The main window: a sidebar of the pages this program has and the frame that shows them.
+    // Closing it while background features run (overlay, process tweaks) keeps the app in the tray.
+    public partial class MainWindow : Window
+    {
+        private string? _currentTag;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+            NavigateByTag("benchmark", animated: false);
+
+            // Autostart passes --minimized: start straight in the tray, without showing the window.
+            if (Environment.GetCommandLineArgs().Contains("--minimized", StringComparer.OrdinalIgnoreCase))
+            {
+                WindowState = WindowState.Minimized;
+                ShowInTaskbar = false;
+                Loaded += (_, _) => EnterBackgroundTrayMode();
+            }
+        }
+
+        /// <summary>Shows the page of a route; routes with no page in this program are ignored.</summary>
+        public void NavigateByTag(string tag, bool animated = true)
+        {
+            Page? page = tag switch
+            {
+                "benchmark" => new BenchmarkPage(),
+                "overlay" => new OverlayPage(),
+                _ => null,
+            };
+            if (page is null)
+            {
+                return;
+            }
+
+            ShowPage(tag, page, animated);
+        }
+
+        /// <summary>Undoes the tray mode before TrayService shows and activates the window again.</summary>
+        public void RestoreFromBackgroundTrayMode()
+        {
+            ShowInTaskbar = true;
+            if (WindowState == WindowState.Minimized)
+            {
+                WindowState = WindowState.Normal;
+            }
+        }
+
+        protected override void OnClosing(CancelEventArgs e)
+        {
+            if (!TrayService.ForceExit && TrayService.HasActiveBackgroundFeatures())
+            {
+                e.Cancel = true;
+                EnterBackgroundTrayMode();
+                return;
+            }
+
+            base.OnClosing(e);
+        }
+
+        private void EnterBackgroundTrayMode()
+        {
+            Hide();
+            ShowInTaskbar = false;
+            TrayService.SyncWithSettings(notifyIfActivated: true);
+            RamCleanerService.TrimOwnProcessMemory();
+        }
+
+        private void ShowPage(string tag, Page page, bool animated)
+        {
+            _currentTag = tag;
+            ContentFrame.Navigate(page);
+            if (animated)
+            {
+                UiAnimation.AnimatePageEntrance(page);
+            }
+
+            NavList.SelectedItem = NavList.Items.OfType<ListBoxItem>().FirstOrDefault(item => Equals(item.Tag, tag));
+        }
+
+        private void NavList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (NavList.SelectedItem is ListBoxItem { Tag: string tag } && tag != _currentTag)
+            {
+                NavigateByTag(tag);
+            }
+        }
+
+        // Pages are created anew on every visit, so the frame keeps no history of old ones.
+        private void ContentFrame_Navigated(object sender, System.Windows.Navigation.NavigationEventArgs e)
+        {
+            while (ContentFrame.CanGoBack)
+            {
+                ContentFrame.RemoveBackEntry();
+            }
+        }
+    }
+}
