@@ -33,6 +33,7 @@ namespace IxleRen
             {
                 "benchmark" => new BenchmarkPage(),
                 "overlay" => new OverlayPage(),
+                "systemrecovery" => new SystemRecoveryPage(),
                 _ => null,
             };
             if (page is null)
