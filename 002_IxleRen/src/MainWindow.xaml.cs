@@ -1,8 +1,10 @@
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using IxleRen.Pages;
 using IxleRen.Services;
+using IxleRen.Windows;
 
 namespace IxleRen
 {
@@ -34,6 +36,7 @@ namespace IxleRen
                 "benchmark" => new BenchmarkPage(),
                 "overlay" => new OverlayPage(),
                 "systemrecovery" => new SystemRecoveryPage(),
+                "presets" => new PresetsPage(),
                 _ => null,
             };
             if (page is null)
@@ -42,6 +45,12 @@ namespace IxleRen
             }
 
             ShowPage(tag, page, animated);
+        }
+
+        /// <summary>Shows the presets with this one marked (opened from the search).</summary>
+        public void OpenPreset(string presetId)
+        {
+            ShowPage("presets", new PresetsPage(presetId), animated: false);
         }
 
         /// <summary>Undoes the tray mode before TrayService shows and activates the window again.</summary>
@@ -64,6 +73,25 @@ namespace IxleRen
             }
 
             base.OnClosing(e);
+        }
+
+        protected override void OnPreviewKeyDown(KeyEventArgs e)
+        {
+            if (e.Key == Key.K && Keyboard.Modifiers == ModifierKeys.Control)
+            {
+                e.Handled = true;
+                OpenSearch();
+                return;
+            }
+
+            base.OnPreviewKeyDown(e);
+        }
+
+        private void Search_Click(object sender, RoutedEventArgs e) => OpenSearch();
+
+        private void OpenSearch()
+        {
+            new SearchWindow { Host = this, Owner = this }.Show();
         }
 
         private void EnterBackgroundTrayMode()

@@ -14,7 +14,10 @@ public enum SymbolRegular
     Document24 = 0xE8A5,
     ErrorCircle24 = 0xEA39,
     Flash24 = 0xE945,
+    Games24 = 0xE7FC,
+    Globe24 = 0xE774,
     Info24 = 0xE946,
     Navigation24 = 0xE700,
     QuestionCircle24 = 0xE9CE,
+    TopSpeed24 = 0xEC4A,
 }
