@@ -1,4 +1,6 @@
 using System.ComponentModel;
+using System.IO;
+using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -18,6 +20,10 @@ namespace IxleRen
         {
             InitializeComponent();
             NavigateByTag("benchmark", animated: false);
+            AccountService.AccountChanged += (_, _) => Dispatcher.BeginInvoke(ShowAccount);
+            AccountService.Initialize();
+            ShowAccount();
+            Loaded += async (_, _) => await CheckForUpdateAsync();
 
             // Autostart passes --minimized: start straight in the tray, without showing the window.
             if (Environment.GetCommandLineArgs().Contains("--minimized", StringComparer.OrdinalIgnoreCase))
@@ -92,6 +98,70 @@ namespace IxleRen
         private void OpenSearch()
         {
             new SearchWindow { Host = this, Owner = this }.Show();
+        }
+
+        private void ShowAccount()
+        {
+            AccountButton.Content = AccountService.Current is { } account
+                ? LocalizationService.TF("{0} · выйти", account.DisplayName)
+                : LocalizationService.T("Войти в аккаунт");
+        }
+
+        private void Account_Click(object sender, RoutedEventArgs e)
+        {
+            if (AccountService.IsLoggedIn)
+            {
+                AccountService.Logout();
+            }
+            else
+            {
+                new LoginWindow { Owner = this }.ShowDialog();
+            }
+        }
+
+        private async void PublishConfig_Click(object sender, RoutedEventArgs e)
+        {
+            var picker = new Microsoft.Win32.OpenFileDialog
+            {
+                InitialDirectory = AppSettings.EnsureConfigsFolder(),
+                Filter = LocalizationService.T("Конфиг G-Score (*.json)|*.json"),
+            };
+            if (picker.ShowDialog(this) != true)
+            {
+                return;
+            }
+
+            var choice = new PublishConfigWindow(Path.GetFileName(picker.FileName)) { Owner = this };
+            if (choice.ShowDialog() != true || choice.ResultIsPrivate is not bool isPrivate)
+            {
+                return;
+            }
+
+            var (ok, error) = await AccountService.PublishConfigAsync(picker.FileName, isPrivate);
+            if (ok)
+            {
+                await Dialogs.ShowInfoAsync("Готово", "Конфиг опубликован.");
+            }
+            else
+            {
+                await Dialogs.ShowErrorAsync("Ошибка", error ?? "Не удалось опубликовать конфиг.");
+            }
+        }
+
+        private void FakeBsod_Click(object sender, RoutedEventArgs e)
+        {
+            new FakeBsodWindow().Show();
+        }
+
+        private async Task CheckForUpdateAsync()
+        {
+            var version = Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "2.0.0";
+            var update = await UpdateCheckerService.CheckAsync(version);
+            if (update.Status == UpdateCheckerService.UpdateStatus.UpdateAvailable)
+            {
+                await Dialogs.ShowInfoAsync("Доступно обновление",
+                    LocalizationService.TF("Вышла версия {0} (у вас {1}).\n{2}", update.LatestVersion, version, update.Url));
+            }
         }
 
         private void EnterBackgroundTrayMode()

@@ -19,9 +19,11 @@ namespace IxleRen.Services
     /// </summary>
     public static class AccountService
     {
-        private const string SupabaseUrl = "https://your-project.supabase.co";
-        private const string SupabaseAnonKey = "YOUR_SUPABASE_ANON_KEY";
-        public const string SiteUrl = "https://tweaker-site.example";
+        // GSCORE_ACCOUNT_URL, GSCORE_ACCOUNT_ANON_KEY and GSCORE_SITE_URL point a run at another
+        // server, such as the local stand-in in stubs/account-server.
+        private static string SupabaseUrl => Environment.GetEnvironmentVariable("GSCORE_ACCOUNT_URL") ?? "https://your-project.supabase.co";
+        private static string SupabaseAnonKey => Environment.GetEnvironmentVariable("GSCORE_ACCOUNT_ANON_KEY") ?? "YOUR_SUPABASE_ANON_KEY";
+        public static string SiteUrl => Environment.GetEnvironmentVariable("GSCORE_SITE_URL") ?? "https://tweaker-site.example";
 
         private static string? _accessToken;
         private static string? _refreshToken;

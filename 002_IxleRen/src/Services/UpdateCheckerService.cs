@@ -9,7 +9,8 @@ namespace IxleRen.Services;
 /// </summary>
 public static class UpdateCheckerService
 {
-    private const string ReleasesApi = "https://api.github.com/repos/sample-owner/IxleRen/releases/latest";
+    // GSCORE_RELEASES_URL points the check at another server, such as stubs/account-server.
+    private static string ReleasesApi => Environment.GetEnvironmentVariable("GSCORE_RELEASES_URL") ?? "https://api.github.com/repos/sample-owner/IxleRen/releases/latest";
 
     public enum UpdateStatus { UpToDate, UpdateAvailable, Failed }
 
