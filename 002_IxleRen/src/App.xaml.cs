@@ -33,6 +33,7 @@ namespace IxleRen
             // file.
             settings.Save();
             LocalizationService.Initialize(settings.Language);
+            XamlLocalizer.Register();
             ThemeApplier.Apply(settings.ThemeId);
             ThemeApplier.ApplyUiStyle(settings.UiStyle);
             // A missing setting (null) counts as enabled.

@@ -1,10 +1,12 @@
 using System.Globalization;
+using System.Text.Json;
 
 namespace IxleRen.Services;
 
 /// <summary>
 /// Переводит исходный (русский) текст на язык интерфейса. Ключ — сам исходный текст; без перевода
-/// возвращается он же.
+/// возвращается он же. Таблицы языков — Localization/{язык}.json внутри сборки; у русского и у
+/// языков без таблицы остаётся исходный текст. Сам сервис не касается WPF.
 /// </summary>
 public static class LocalizationService
 {
@@ -12,9 +14,14 @@ public static class LocalizationService
 
     public static string Language { get; private set; } = "en";
 
+    /// <summary>True when the current language has a table, so there is text to translate.</summary>
+    public static bool HasTable => _table.Count > 0;
+
     public static void Initialize(string? language)
     {
         Language = string.IsNullOrWhiteSpace(language) ? "en" : language.Trim().ToLowerInvariant();
+        using var table = typeof(LocalizationService).Assembly.GetManifestResourceStream($"IxleRen.Localization.{Language}.json");
+        _table = table is null ? new() : JsonSerializer.Deserialize<Dictionary<string, string>>(table) ?? new();
     }
 
     public static string T(string source)
