@@ -53,22 +53,7 @@ public sealed class AppSettings
     public bool DisableDynamicTick { get; set; }
 
     /// <summary>Reads the file on every call. A missing or broken file gives the defaults.</summary>
-    public static AppSettings Load()
-    {
-        try
-        {
-            if (File.Exists(SettingsPath))
-            {
-                return JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(SettingsPath), JsonOptions) ?? new AppSettings();
-            }
-        }
-        catch (Exception ex)
-        {
-            AppLogger.Warn("Settings", "settings.json could not be read, defaults are used", ex);
-        }
-
-        return new AppSettings();
-    }
+    public static AppSettings Load() => JsonFile.LoadOrDefault<AppSettings>(SettingsPath, JsonOptions, "Settings");
 
     public void Save()
     {

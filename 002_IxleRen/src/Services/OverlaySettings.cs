@@ -47,22 +47,7 @@ public sealed class OverlaySettings
     public int BackgroundOpacityPercent { get; set; } = 70;
 
     /// <summary>Never throws: OverlayService reads it in its static initializer.</summary>
-    public static OverlaySettings Load()
-    {
-        try
-        {
-            if (File.Exists(FilePath))
-            {
-                return JsonSerializer.Deserialize<OverlaySettings>(File.ReadAllText(FilePath), JsonOptions) ?? new OverlaySettings();
-            }
-        }
-        catch (Exception ex)
-        {
-            AppLogger.Warn("Overlay", "overlay.json could not be read, defaults are used", ex);
-        }
-
-        return new OverlaySettings();
-    }
+    public static OverlaySettings Load() => JsonFile.LoadOrDefault<OverlaySettings>(FilePath, JsonOptions, "Overlay");
 
     /// <summary>Called on every slider tick and drag: a failed write is logged, not thrown.</summary>
     public static void Save(OverlaySettings settings)

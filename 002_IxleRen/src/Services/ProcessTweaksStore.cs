@@ -33,20 +33,5 @@ public sealed class ProcessTweaksStore
         AutoPriorityEnabled || AffinityEnabled || AutoRamThresholdEnabled || AutoRamOnGameLaunchEnabled;
 
     /// <summary>Cheap and never throws: the tray and the search read it often.</summary>
-    public static ProcessTweaksStore Load()
-    {
-        try
-        {
-            if (File.Exists(FilePath))
-            {
-                return JsonSerializer.Deserialize<ProcessTweaksStore>(File.ReadAllText(FilePath), JsonOptions) ?? new ProcessTweaksStore();
-            }
-        }
-        catch (Exception ex)
-        {
-            AppLogger.Warn("ProcessTweaks", "process_tweaks.json could not be read", ex);
-        }
-
-        return new ProcessTweaksStore();
-    }
+    public static ProcessTweaksStore Load() => JsonFile.LoadOrDefault<ProcessTweaksStore>(FilePath, JsonOptions, "ProcessTweaks");
 }
