@@ -26,7 +26,9 @@ namespace IxleRen
             Loaded += async (_, _) => await CheckForUpdateAsync();
 
             // Autostart passes --minimized: start straight in the tray, without showing the window.
-            if (Environment.GetCommandLineArgs().Contains("--minimized", StringComparer.OrdinalIgnoreCase))
+            // Without a background feature there is no tray icon to come back through.
+            if (Environment.GetCommandLineArgs().Contains("--minimized", StringComparer.OrdinalIgnoreCase)
+                && TrayService.HasActiveBackgroundFeatures())
             {
                 WindowState = WindowState.Minimized;
                 ShowInTaskbar = false;
