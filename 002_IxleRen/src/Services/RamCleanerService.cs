@@ -29,12 +29,7 @@ public static class RamCleanerService
     });
 
     /// <summary>Physical memory load in percent (0 when it can't be read).</summary>
-    public static int GetMemoryUsagePercent()
-    {
-        var status = new MemoryStatusEx { Length = (uint)Marshal.SizeOf<MemoryStatusEx>() };
-        try { return GlobalMemoryStatusEx(ref status) ? (int)status.MemoryLoad : 0; }
-        catch { return 0; }
-    }
+    public static int GetMemoryUsagePercent() => (int)(ReadMemoryStatus()?.MemoryLoad ?? 0);
 
     /// <summary>Hands this process's own idle pages back to the system (used while it sits in the tray).</summary>
     public static void TrimOwnProcessMemory()
@@ -49,11 +44,14 @@ public static class RamCleanerService
         catch { }
     }
 
-    private static long AvailableBytes()
+    private static long AvailableBytes() => (long)(ReadMemoryStatus()?.AvailPhys ?? 0);
+
+    /// <summary>GlobalMemoryStatusEx, or null when it can't be read.</summary>
+    private static MemoryStatusEx? ReadMemoryStatus()
     {
         var status = new MemoryStatusEx { Length = (uint)Marshal.SizeOf<MemoryStatusEx>() };
-        try { return GlobalMemoryStatusEx(ref status) ? (long)status.AvailPhys : 0; }
-        catch { return 0; }
+        try { return GlobalMemoryStatusEx(ref status) ? status : null; }
+        catch { return null; }
     }
 
     private static void PurgeStandbyList()
