@@ -38,9 +38,9 @@ namespace IxleRen
             ThemeApplier.ApplyUiStyle(settings.UiStyle);
             // A missing setting (null) counts as enabled.
             UiAnimation.Enabled = settings.EnableAnimations.GetValueOrDefault(true);
-            ProcessPriorityWatcher.Refresh(false);
             MouseTweaksService.InitializeTimerResolutionAtStartup(settings.HighPrecisionTimer);
             OverlayService.InitializeAtStartup();
+            ProcessPriorityWatcher.Refresh(false);
         }
 
         protected override void OnExit(ExitEventArgs e)

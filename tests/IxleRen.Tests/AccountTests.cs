@@ -101,9 +101,14 @@ public class AccountTests : AppDataFolder, IClassFixture<AccountServer>
         Assert.Equal((false, "Войдите в аккаунт, чтобы опубликовать конфиг."), await AccountService.PublishConfigAsync(config, false));
 
         Assert.True((await AccountService.LoginAsync(AccountServer.Email, AccountServer.Password)).ok);
+        // An expired access token: publishing renews it and keeps the renewed session for the next start.
+        typeof(AccountService).GetField("_accessToken", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, "stale");
         var (ok, error) = await AccountService.PublishConfigAsync(config, isPrivate: true);
 
         Assert.True(ok, error);
+        var saved = JsonDocument.Parse(File.ReadAllText(Path.Combine(GScore, "account.json"))).RootElement;
+        Assert.Equal(typeof(AccountService).GetField("_refreshToken", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null),
+            saved.GetProperty("refresh_token").GetString());
         var uid = AccountService.Current!.Id;
         Assert.Equal(File.ReadAllText(config), File.ReadAllText(Path.Combine(_server.State, "storage", "configs", uid, "my tweaks.json")));
         var row = JsonDocument.Parse(File.ReadAllText(Path.Combine(_server.State, "configs.json"))).RootElement[0];

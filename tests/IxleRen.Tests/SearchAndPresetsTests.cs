@@ -62,6 +62,8 @@ public class SearchTests : AppDataFolder
         Assert.Equal("Выключено", TweakCatalog.Search("tcpackfrequency").Single(h => h.Entry.Id == "tweak:tcpack").State);
         // The registry cannot be read here, so the live HAGS state is unknown.
         Assert.Equal(string.Empty, TweakCatalog.Search("hags").Single(h => h.Entry.Id == "tweak:hags").State);
+        // A flag that nothing here writes is unknown too, not off.
+        Assert.Equal(string.Empty, TweakCatalog.Search("hidden").Single(h => h.Entry.Id == "tweak:show-hidden").State);
     }
 }
 

@@ -24,33 +24,33 @@ public sealed class AppSettings
     public bool HighPrecisionTimer { get; set; }
 
     // Состояние твиков, которое показывает поиск.
-    public bool ShowHiddenFiles { get; set; }
-    public bool ShowFileExtensions { get; set; }
-    public bool ShowSystemFiles { get; set; }
-    public bool LaunchToThisPc { get; set; }
-    public bool OldContextMenu { get; set; }
-    public bool RemoveContextDelay { get; set; }
-    public bool OpenInTerminal { get; set; }
-    public bool CopyPath { get; set; }
-    public bool DisableWindowsAnimation { get; set; }
-    public bool DisableVisualEffects { get; set; }
-    public bool Transparency { get; set; }
-    public bool DisableLockScreenBlur { get; set; }
-    public bool ReduceAds { get; set; }
-    public bool DisableFso { get; set; }
-    public bool DisableMpo { get; set; }
-    public bool DisableGameDvr { get; set; }
-    public bool QuickCoreParking { get; set; }
-    public bool UltimatePerformance { get; set; }
+    public bool? ShowHiddenFiles { get; set; }
+    public bool? ShowFileExtensions { get; set; }
+    public bool? ShowSystemFiles { get; set; }
+    public bool? LaunchToThisPc { get; set; }
+    public bool? OldContextMenu { get; set; }
+    public bool? RemoveContextDelay { get; set; }
+    public bool? OpenInTerminal { get; set; }
+    public bool? CopyPath { get; set; }
+    public bool? DisableWindowsAnimation { get; set; }
+    public bool? DisableVisualEffects { get; set; }
+    public bool? Transparency { get; set; }
+    public bool? DisableLockScreenBlur { get; set; }
+    public bool? ReduceAds { get; set; }
+    public bool? DisableFso { get; set; }
+    public bool? DisableMpo { get; set; }
+    public bool? DisableGameDvr { get; set; }
+    public bool? QuickCoreParking { get; set; }
+    public bool? UltimatePerformance { get; set; }
     public bool GpuPriority { get; set; }
     public bool DisableNagle { get; set; }
-    public bool DisableAutoTuning { get; set; }
+    public bool? DisableAutoTuning { get; set; }
     public bool TcpAckFrequency { get; set; }
     public bool DisableSystemResponsiveness { get; set; }
     public bool TelemetryPolicy { get; set; }
     public bool TelemetryDiagTrack { get; set; }
-    public bool RawMouseInput { get; set; }
-    public bool DisableDynamicTick { get; set; }
+    public bool? RawMouseInput { get; set; }
+    public bool? DisableDynamicTick { get; set; }
 
     /// <summary>Reads the file on every call. A missing or broken file gives the defaults.</summary>
     public static AppSettings Load() => JsonFile.LoadOrDefault<AppSettings>(SettingsPath, JsonOptions, "Settings");

@@ -507,6 +507,7 @@ namespace IxleRen.Services
                     var (refreshed, refreshUnauthorized) = await TryRefreshTokenAsync();
                     if (!refreshed)
                         return (false, refreshUnauthorized ? (int)HttpStatusCode.Unauthorized : (int)resp.StatusCode);
+                    SaveSession();
                     continue;
                 }
 
