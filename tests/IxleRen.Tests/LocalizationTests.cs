@@ -40,16 +40,28 @@ public class LocalizationTests : IDisposable
         Assert.Equal(string.Empty, LocalizationService.T(string.Empty));
     }
 
-    [Theory]
-    [InlineData("ru")]
-    [InlineData("sk")]
-    [InlineData("xx")]
-    public void Russian_and_a_language_without_a_table_give_the_source(string language)
+    [Fact]
+    public void With_zh_TF_gives_the_chinese_text_with_its_argument()
     {
-        LocalizationService.Initialize(language);
+        LocalizationService.Initialize("zh");
+
+        Assert.Equal("找到：2。", LocalizationService.TF("Найдено: {0}.", 2));
+    }
+
+    [Fact]
+    public void A_language_without_a_table_gives_english()
+    {
+        LocalizationService.Initialize("de");
+
+        Assert.Equal("Run test", LocalizationService.T("Запустить тест"));
+    }
+
+    [Fact]
+    public void With_uk_the_source_text_stays()
+    {
+        LocalizationService.Initialize("uk");
 
         Assert.Equal("Запустить тест", LocalizationService.T("Запустить тест"));
-        Assert.Equal("Найдено: 2.", LocalizationService.TF("Найдено: {0}.", 2));
     }
 
     [Fact]

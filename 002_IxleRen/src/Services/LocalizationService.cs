@@ -5,8 +5,8 @@ namespace IxleRen.Services;
 
 /// <summary>
 /// Переводит исходный (русский) текст на язык интерфейса. Ключ — сам исходный текст; без перевода
-/// возвращается он же. Таблицы языков — Localization/{язык}.json внутри сборки; у русского и у
-/// языков без таблицы остаётся исходный текст. Сам сервис не касается WPF.
+/// возвращается он же. Таблицы языков — Localization/{язык}.json внутри сборки; у русского и
+/// украинского остаётся исходный текст, язык без таблицы берёт английскую. Сам сервис не касается WPF.
 /// </summary>
 public static class LocalizationService
 {
@@ -20,7 +20,9 @@ public static class LocalizationService
     public static void Initialize(string? language)
     {
         Language = string.IsNullOrWhiteSpace(language) ? "en" : language.Trim().ToLowerInvariant();
-        using var table = typeof(LocalizationService).Assembly.GetManifestResourceStream($"IxleRen.Localization.{Language}.json");
+        var assembly = typeof(LocalizationService).Assembly;
+        using var table = Language is "ru" or "uk" ? null
+            : assembly.GetManifestResourceStream($"IxleRen.Localization.{Language}.json") ?? assembly.GetManifestResourceStream("IxleRen.Localization.en.json");
         _table = table is null ? new() : JsonSerializer.Deserialize<Dictionary<string, string>>(table) ?? new();
     }
 

@@ -34,8 +34,13 @@ public static class XamlLocalizer
     {
         foreach (var (owner, property) in TextProperties)
         {
-            // A binding reads back as its expression, not as a string, and stays untouched.
-            if (owner.IsInstanceOfType(element) && element.ReadLocalValue(property) is string text)
+            if (!owner.IsInstanceOfType(element)) continue;
+            // A binding reads back as its expression, not as a string, and stays untouched. A
+            // DataTemplate's literal is not a local value: WPF keeps it apart as ParentTemplate.
+            var source = DependencyPropertyHelper.GetValueSource(element, property);
+            var value = source.BaseValueSource == BaseValueSource.ParentTemplate && !source.IsExpression
+                ? element.GetValue(property) : element.ReadLocalValue(property);
+            if (value is string text)
             {
                 var translated = LocalizationService.T(text);
                 if (!ReferenceEquals(translated, text)) element.SetValue(property, translated);
