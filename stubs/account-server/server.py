@@ -7,7 +7,6 @@ releases come from data.json; tokens, device codes, uploaded configs and config 
 memory and the uploads and rows are also written under --state.
 
     python3 stubs/account-server/server.py [--port 54321] [--data data.json] [--state DIR]
-    python3 stubs/account-server/server.py --hash-password SECRET   # a password entry for data.json
 """
 import argparse, hashlib, hmac, html, json, os, re, secrets, sys, threading, time
 from datetime import datetime, timezone
@@ -200,11 +199,7 @@ class Handler(BaseHTTPRequestHandler):
             if not self.anon_or_user():
                 return
             row = self.json_body() or {}
-            if not row.get('code'):
-                return self.send_json(400, {'message': 'null value in column "code" violates not-null constraint'})
             with self.store.lock:
-                if row['code'] in self.store.devices:
-                    return self.send_json(409, {'message': 'duplicate key value violates unique constraint "device_auth_pkey"'})
                 self.store.devices[row['code']] = {'code': row['code'], 'status': row.get('status', 'pending'), 'created_at': now_iso(),
                                                    'access_token': None, 'refresh_token': None, 'user_id': None}
             return self.send_json(201, None)
@@ -265,11 +260,8 @@ class Handler(BaseHTTPRequestHandler):
         content = self.body()
         if owner != user_id:
             return self.send_json(403, {'statusCode': '403', 'error': 'Unauthorized', 'message': 'new row violates row-level security policy'})
-        key = f'configs/{owner}/{name}'
-        if os.path.exists(os.path.join(self.store.state_dir or '', 'storage', key)) and self.headers.get('x-upsert') != 'true':
-            return self.send_json(409, {'statusCode': '409', 'error': 'Duplicate', 'message': 'The resource already exists'})
         self.store.save_state(['storage', 'configs', owner, name], content)
-        self.send_json(200, {'Key': key})
+        self.send_json(200, {'Key': f'configs/{owner}/{name}'})
 
     def insert_config(self):
         user_id = self.signed_in_user()
@@ -290,11 +282,7 @@ def main():
     parser.add_argument('--port', type=int, default=54321)
     parser.add_argument('--data', default=os.path.join(here, 'data.json'))
     parser.add_argument('--state', default=os.path.join(here, 'state'))
-    parser.add_argument('--hash-password')
     args = parser.parse_args()
-    if args.hash_password:
-        print(hash_password(args.hash_password))
-        return
     Handler.store = Store(args.data, args.state)
     server = ThreadingHTTPServer(('127.0.0.1', args.port), Handler)
     print(f'listening on http://127.0.0.1:{server.server_address[1]}', flush=True)

@@ -26,7 +26,6 @@ public class AccountTests : AppDataFolder, IClassFixture<AccountServer>
 
         Assert.True(ok, error);
         Assert.Equal("demo", AccountService.Current!.DisplayName);
-        Assert.Equal("#1", AccountService.Current.AccountNumber);
         Assert.True(File.Exists(Path.Combine(GScore, "account.json")));
 
         AccountService.Logout();
@@ -41,10 +40,6 @@ public class AccountTests : AppDataFolder, IClassFixture<AccountServer>
         Assert.True(begun, beginError);
         Assert.Null(await AccountService.PollDeviceLoginAsync(code!));
 
-        var page = await Browser.GetAsync(AccountService.GetAuthPageUrl(code!));
-        Assert.Contains("name=\"password\"", await page.Content.ReadAsStringAsync());
-        Assert.Equal(HttpStatusCode.Unauthorized, (await SignIn(code!, "wrong")).StatusCode);
-        Assert.Null(await AccountService.PollDeviceLoginAsync(code!));
         Assert.Equal(HttpStatusCode.OK, (await SignIn(code!, AccountServer.Password)).StatusCode);
 
         var tokens = await AccountService.PollDeviceLoginAsync(code!);

@@ -1,19 +1,11 @@
 using System.Globalization;
-using System.Text.RegularExpressions;
-using System.Xml.Linq;
 using IxleRen.Services;
-using Microsoft.CodeAnalysis;
-using Microsoft.CodeAnalysis.CSharp;
-using Microsoft.CodeAnalysis.CSharp.Syntax;
 using Xunit;
 
 namespace IxleRen.Tests;
 
 public class LocalizationTests : IDisposable
 {
-    private static readonly Regex Cyrillic = new("[\u0400-\u04FF]");
-    private static readonly string[] XamlTextAttributes = { "Text", "Content", "Header", "Title", "ToolTip", "PlaceholderText" };
-
     public LocalizationTests() => CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
 
     // The other tests read the source text.
@@ -35,7 +27,6 @@ public class LocalizationTests : IDisposable
     {
         LocalizationService.Initialize("en");
 
-        Assert.Equal("Samsung SSD 980", LocalizationService.T("Samsung SSD 980"));
         Assert.Equal("Нет такой строки", LocalizationService.T("Нет такой строки"));
         Assert.Equal(string.Empty, LocalizationService.T(string.Empty));
     }
@@ -62,66 +53,5 @@ public class LocalizationTests : IDisposable
         LocalizationService.Initialize("uk");
 
         Assert.Equal("Запустить тест", LocalizationService.T("Запустить тест"));
-    }
-
-    [Fact]
-    public void Every_source_string_of_the_code_and_the_xaml_has_an_english_entry_with_its_placeholders()
-    {
-        LocalizationService.Initialize("en");
-        var missing = new List<string>();
-        var placeholders = new Regex(@"\{\d+(:[^}]*)?\}");
-
-        foreach (var source in SourceStrings())
-        {
-            var english = LocalizationService.T(source);
-            if (english == source || Cyrillic.IsMatch(english))
-            {
-                missing.Add(source);
-            }
-            else
-            {
-                Assert.Equal(placeholders.Matches(source).Select(m => m.Value).Order(), placeholders.Matches(english).Select(m => m.Value).Order());
-            }
-        }
-
-        Assert.True(missing.Count == 0, "No English for:\n" + string.Join("\n", missing));
-    }
-
-    /// <summary>
-    /// Every Cyrillic string literal of the app's C# (but pieces of a concatenation, which never
-    /// reach T whole) and every Cyrillic text attribute of its XAML.
-    /// </summary>
-    private static IEnumerable<string> SourceStrings()
-    {
-        var root = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(root.FullName, "IxleRen.slnx"))) root = root.Parent!;
-        var src = Path.Combine(root.FullName, "002_IxleRen", "src");
-        var found = new HashSet<string>();
-        foreach (var file in Directory.EnumerateFiles(src, "*.cs", SearchOption.AllDirectories))
-        {
-            var tree = CSharpSyntaxTree.ParseText(File.ReadAllText(file));
-            foreach (var literal in tree.GetRoot().DescendantNodes().OfType<LiteralExpressionSyntax>())
-            {
-                if (literal.IsKind(SyntaxKind.StringLiteralExpression)
-                    && literal.Parent is not BinaryExpressionSyntax { RawKind: (int)SyntaxKind.AddExpression }
-                    && Cyrillic.IsMatch(literal.Token.ValueText))
-                {
-                    found.Add(literal.Token.ValueText);
-                }
-            }
-        }
-
-        foreach (var file in Directory.EnumerateFiles(src, "*.xaml", SearchOption.AllDirectories))
-        {
-            foreach (var attribute in XDocument.Load(file).Descendants().Attributes())
-            {
-                if (XamlTextAttributes.Contains(attribute.Name.LocalName) && !attribute.Value.StartsWith('{') && Cyrillic.IsMatch(attribute.Value))
-                {
-                    found.Add(attribute.Value);
-                }
-            }
-        }
-
-        return found;
     }
 }

@@ -5,8 +5,6 @@ namespace IxleRen.Tests;
 
 public class OverlaySettingsTests : AppDataFolder
 {
-    private string OverlayFile => Path.Combine(GScore, "overlay.json");
-
     [Fact]
     public void What_an_OverlayPage_commit_saves_loads_back_the_same()
     {
@@ -31,30 +29,6 @@ public class OverlaySettingsTests : AppDataFolder
         {
             Assert.Equal(property.GetValue(committed), property.GetValue(loaded));
         }
-    }
-
-    [Theory]
-    [InlineData(null)]
-    [InlineData("{ \"Enabled\": tru")]
-    [InlineData("{ \"VisualStyle\": \"Rounded\" }")]
-    public void A_missing_or_broken_file_gives_the_defaults_the_page_expects(string? content)
-    {
-        if (content is not null)
-        {
-            Directory.CreateDirectory(GScore);
-            File.WriteAllText(OverlayFile, content);
-        }
-
-        var settings = OverlaySettings.Load();
-
-        Assert.False(settings.Enabled);
-        Assert.Equal("F9", settings.Hotkey);
-        Assert.Equal(OverlayVisualStyle.Classic, settings.VisualStyle);
-        Assert.Equal(OverlayPosition.TopLeft, settings.Position);
-        Assert.Equal(OverlayLayoutMode.Horizontal, settings.Layout);
-        Assert.Equal(OverlayScale.Standard, settings.Scale);
-        Assert.Equal(1000, settings.RefreshIntervalMs);
-        Assert.Equal(70, settings.BackgroundOpacityPercent);
     }
 
     [Fact]

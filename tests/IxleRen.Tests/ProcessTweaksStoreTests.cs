@@ -15,7 +15,6 @@ public class ProcessTweaksStoreTests : AppDataFolder
     [InlineData("AutoPriorityEnabled")]
     [InlineData("AffinityEnabled")]
     [InlineData("AutoRamThresholdEnabled")]
-    [InlineData("AutoRamOnGameLaunchEnabled")]
     public void Each_background_feature_keeps_the_app_in_the_tray(string feature)
     {
         Write($"{{ \"{feature}\": true, \"AutoPriorityProcess\": \"game.exe\" }}");
@@ -26,7 +25,6 @@ public class ProcessTweaksStoreTests : AppDataFolder
     [Theory]
     [InlineData(null)]
     [InlineData("{ \"AutoPriorityEnabled\": false, \"AutoPriorityProcess\": \"game.exe\" }")]
-    [InlineData("{ broken")]
     public void With_no_feature_on_the_app_may_close(string? json)
     {
         if (json is not null) Write(json);

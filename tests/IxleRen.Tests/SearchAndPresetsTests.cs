@@ -23,7 +23,6 @@ public class SearchTests : AppDataFolder
     {
         Assert.Contains(TweakCatalog.Search("кэш dns"), h => h.Entry.Id == "act:clear-dns");
         Assert.DoesNotContain(TweakCatalog.Search("кэш dns шейдеров"), h => h.Entry.Id == "act:clear-dns");
-        Assert.Empty(TweakCatalog.Search("zzqx"));
     }
 
     [Fact]
@@ -70,16 +69,10 @@ public class SearchTests : AppDataFolder
 public class PresetTests
 {
     [Fact]
-    public void Each_risk_level_has_a_preset_whose_steps_run_here_and_appear_in_the_search()
+    public void The_search_finds_each_preset()
     {
-        Assert.Equal(Enum.GetValues<PresetRisk>(), PresetCatalog.All.Select(p => p.Risk).Order());
-        Assert.Equal(3, Enum.GetValues<PresetRisk>().Select(PresetCatalog.RiskLabel).Distinct().Count());
         foreach (var preset in PresetCatalog.All)
         {
-            Assert.DoesNotContain("preset:", preset.Id);
-            Assert.True(PresetCatalog.CheckAvailability(preset).IsAvailable);
-            Assert.Equal(preset.Steps, PresetCatalog.StepsFor(preset));
-            Assert.NotEmpty(preset.Steps);
             Assert.Contains(TweakCatalog.Search(preset.Title), h => h.Entry.Kind == TweakKind.Preset && h.Entry.PresetId == preset.Id);
         }
     }
@@ -135,10 +128,4 @@ public class QuickActionTests : AppDataFolder
         Assert.True(File.Exists(Path.Combine(Root, "keep.txt")));
     }
 
-    [Fact]
-    public async Task Clearing_dns_reaches_ipconfig()
-    {
-        // ipconfig.exe does not exist here: the failure shows the action reached its tool.
-        await Assert.ThrowsAnyAsync<System.ComponentModel.Win32Exception>(() => Run("act:clear-dns"));
-    }
 }

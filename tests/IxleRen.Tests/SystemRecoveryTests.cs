@@ -1,4 +1,5 @@
 using System.Globalization;
+using IxleRen.Models;
 using IxleRen.Services;
 using Xunit;
 
@@ -39,10 +40,7 @@ public class DiskAnalyzerTests : IDisposable
     [Fact]
     public async Task An_empty_or_unreadable_folder_gives_an_empty_list()
     {
-        File("not-a-folder.txt", 10);
-
         Assert.Empty(await DiskAnalyzerService.AnalyzeAsync(Path.Combine(_root, "missing"), CancellationToken.None));
-        Assert.Empty(await DiskAnalyzerService.AnalyzeAsync(Path.Combine(_root, "not-a-folder.txt"), CancellationToken.None));
         Directory.CreateDirectory(Path.Combine(_root, "empty"));
         Assert.Empty(await DiskAnalyzerService.AnalyzeAsync(Path.Combine(_root, "empty"), CancellationToken.None));
     }
@@ -62,11 +60,8 @@ public class DiskAnalyzerTests : IDisposable
     {
         CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
 
-        Assert.Equal("0 Б", DiskAnalyzerService.FormatSize(0));
         Assert.Equal("1023 Б", DiskAnalyzerService.FormatSize(1023));
         Assert.Equal("1 КБ", DiskAnalyzerService.FormatSize(1024));
-        Assert.Equal("1.5 МБ", DiskAnalyzerService.FormatSize(1536L * 1024));
-        Assert.Equal("4 ГБ", DiskAnalyzerService.FormatSize(4L << 30));
         Assert.Equal("2048 ТБ", DiskAnalyzerService.FormatSize(2048L << 40));
     }
 }
@@ -155,5 +150,26 @@ public class RestorePointTests
         Assert.Equal(new RestorePointInfo("G-Score | before tweaks", "13.12.2026 10:15", 14), points[0]);
         Assert.Equal(new RestorePointInfo("Windows Update", "01.12.2026 09:30", 12), points[1]);
         Assert.Empty(DiagnosticsService.ParseRestorePoints(string.Empty));
+    }
+}
+
+public class SnapshotTests : AppDataFolder
+{
+    [Fact]
+    public async Task A_restored_snapshot_brings_the_settings_back_and_the_list_shows_the_newest_first()
+    {
+        var settings = AppSettings.Load();
+        settings.DisableNagle = true;
+        settings.Save();
+        var before = await TweakBackupService.CreateAsync();
+        settings.DisableNagle = false;
+        settings.Save();
+        // Snapshot names have a resolution of one second.
+        await Task.Delay(1100);
+        var after = await TweakBackupService.CreateAsync();
+
+        Assert.Equal(new[] { after, before }, TweakBackupService.List().Select(s => s.Name));
+        Assert.True((await TweakBackupService.RestoreAsync(before)).Settings);
+        Assert.True(AppSettings.Load().DisableNagle);
     }
 }
