@@ -107,23 +107,19 @@ class Handler(BaseHTTPRequestHandler):
         pass
 
     # ---- plumbing ----
-    def send_json(self, status, body):
-        payload = b'' if body is None else json.dumps(body).encode()
+    def send(self, status, content_type, payload):
         self.send_response(status)
-        self.send_header('Content-Type', 'application/json')
+        self.send_header('Content-Type', content_type)
         self.send_header('Connection', 'close')
         self.send_header('Content-Length', str(len(payload)))
         self.end_headers()
         self.wfile.write(payload)
 
+    def send_json(self, status, body):
+        self.send(status, 'application/json', b'' if body is None else json.dumps(body).encode())
+
     def send_html(self, status, text):
-        payload = text.encode()
-        self.send_response(status)
-        self.send_header('Content-Type', 'text/html; charset=utf-8')
-        self.send_header('Connection', 'close')
-        self.send_header('Content-Length', str(len(payload)))
-        self.end_headers()
-        self.wfile.write(payload)
+        self.send(status, 'text/html; charset=utf-8', text.encode())
 
     def body(self):
         return self.rfile.read(int(self.headers.get('Content-Length') or 0))
