@@ -125,8 +125,13 @@ public partial class PresetsPage : Page
 
         if (doSnapshot)
         {
+            // Without the promised snapshot the preset is not applied.
             try { await TweakBackupService.CreateAsync(); }
-            catch { }
+            catch (System.Exception ex)
+            {
+                await Dialogs.ShowErrorAsync(LocalizationService.T("Ошибка"), ex.Message);
+                return;
+            }
         }
 
         // One settings object is shared by every step. It is saved after the progress window

@@ -610,6 +610,8 @@ public partial class SystemRecoveryPage : Page
         }
         catch (OperationCanceledException)
         {
+            // A run replaced by a newer click leaves the panel to that run.
+            if (token != _diskAnalyzeCts?.Token) return;
             DiskAnalysisHost.Children.Clear();
             DiskAnalysisHost.Children.Add(DiagText(LocalizationService.T("Анализ отменён.")));
         }

@@ -70,11 +70,15 @@ namespace IxleRen.Services
                 var (fetched, status) = await FetchProfileWithStatusAsync(token, account.Id);
                 if (status == ProfileFetchStatus.Ok && fetched != null)
                 {
-                    if (Current?.Id == account.Id)
+                    // Checked and set under the lock, so a Logout in between is not undone.
+                    lock (SessionLock)
                     {
-                        Current = fetched;
-                        SaveSession();
-                        AccountChanged?.Invoke(null, EventArgs.Empty);
+                        if (Current?.Id == account.Id)
+                        {
+                            Current = fetched;
+                            SaveSession();
+                            AccountChanged?.Invoke(null, EventArgs.Empty);
+                        }
                     }
                     return;
                 }
@@ -95,11 +99,14 @@ namespace IxleRen.Services
                     var (fetched2, status2) = await FetchProfileWithStatusAsync(newToken, account.Id);
                     if (status2 == ProfileFetchStatus.Ok && fetched2 != null)
                     {
-                        if (Current?.Id == account.Id)
+                        lock (SessionLock)
                         {
-                            Current = fetched2;
-                            SaveSession();
-                            AccountChanged?.Invoke(null, EventArgs.Empty);
+                            if (Current?.Id == account.Id)
+                            {
+                                Current = fetched2;
+                                SaveSession();
+                                AccountChanged?.Invoke(null, EventArgs.Empty);
+                            }
                         }
                     }
                     else if (status2 == ProfileFetchStatus.Unauthorized)
@@ -115,6 +122,7 @@ namespace IxleRen.Services
         {
             if (string.IsNullOrEmpty(_refreshToken))
                 return (false, true);
+            var sessionBefore = _sessionVersion;
 
             try
             {
@@ -132,9 +140,14 @@ namespace IxleRen.Services
                     return (false, false);
 
                 using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
-                _accessToken = doc.RootElement.GetProperty("access_token").GetString();
-                _refreshToken = doc.RootElement.TryGetProperty("refresh_token", out var rt)
-                    ? rt.GetString() : null;
+                // Tokens renewed for a session that was logged out meanwhile are dropped.
+                lock (SessionLock)
+                {
+                    if (_sessionVersion != sessionBefore) return (false, false);
+                    _accessToken = doc.RootElement.GetProperty("access_token").GetString();
+                    _refreshToken = doc.RootElement.TryGetProperty("refresh_token", out var rt)
+                        ? rt.GetString() : null;
+                }
                 return (true, false);
             }
             catch (HttpRequestException) { return (false, false); }
@@ -563,14 +576,16 @@ namespace IxleRen.Services
                 // the detailed preview.
                 JsonElement settingsSummary = default;
                 var hasSettingsSummary = false;
-                using (var doc = JsonDocument.Parse(bytes))
+                try
                 {
+                    using var doc = JsonDocument.Parse(bytes);
                     if (doc.RootElement.TryGetProperty("Settings", out var s) && s.ValueKind == JsonValueKind.Object)
                     {
                         settingsSummary = s.Clone();
                         hasSettingsSummary = true;
                     }
                 }
+                catch (JsonException) { }
 
                 var row = new Dictionary<string, object?>
                 {

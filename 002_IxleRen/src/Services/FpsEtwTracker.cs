@@ -161,9 +161,11 @@ public sealed class FpsEtwTracker : IDisposable
         // allocated until Dispose.
         Marshal.FreeHGlobal(logfile.LoggerName);
 
-        // Both the all-ones handle and 0 are treated as an open failure.
+        // Both the all-ones handle and 0 are treated as an open failure. Dispose then stops the
+        // started session and frees the logfile buffer.
         if (_traceHandle == INVALID_TRACE_HANDLE || _traceHandle == 0)
         {
+            Dispose();
             return false;
         }
 

@@ -245,15 +245,16 @@ public static class OverlayService
     }
 
     /// <summary>
-    /// GPU counter instance names carry "phys_N", which groups engines and memory by physical
-    /// adapter. Names without it count as adapter 0.
+    /// GPU counter instance names carry "luid_..._phys_N", which groups engines and memory by
+    /// adapter. The LUID tells apart adapters that share a phys index, such as an integrated and a
+    /// discrete GPU that are both phys_0. Names without it count as one adapter.
     /// </summary>
-    private static readonly Regex PhysRegex = new Regex(@"phys_(\d+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    private static readonly Regex PhysRegex = new Regex(@"(luid_0x[0-9a-f]+_0x[0-9a-f]+_)?phys_\d+", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private static OverlayGpuTelemetry[] ReadWmiGpusDetailed()
     {
-        var utilMap = new Dictionary<int, double>();
-        var memMap  = new Dictionary<int, double>();
+        var utilMap = new Dictionary<string, double>();
+        var memMap  = new Dictionary<string, double>();
 
         // 1. Auslastung (3D Engine)
         try
@@ -266,8 +267,7 @@ public static class OverlayService
                 string name = item["Name"]?.ToString() ?? "";
                 if (!name.Contains("engtype_3D", StringComparison.OrdinalIgnoreCase)) continue;
 
-                var match = PhysRegex.Match(name);
-                int phys = match.Success && int.TryParse(match.Groups[1].Value, out int p) ? p : 0;
+                string phys = PhysRegex.Match(name).Value;
 
                 if (double.TryParse(item["UtilizationPercentage"]?.ToString(), out double util))
                 {
@@ -289,8 +289,7 @@ public static class OverlayService
             {
                 using var _ = item;
                 string name = item["Name"]?.ToString() ?? "";
-                var match = PhysRegex.Match(name);
-                int phys = match.Success && int.TryParse(match.Groups[1].Value, out int p) ? p : 0;
+                string phys = PhysRegex.Match(name).Value;
 
                 if (ulong.TryParse(item["DedicatedUsage"]?.ToString(), out ulong usageBytes))
                 {
@@ -307,13 +306,13 @@ public static class OverlayService
 
         // The union keeps an adapter that only one of the two queries reported. With no adapters
         // at all the result is an empty array, not null.
-        var physIds = utilMap.Keys.Union(memMap.Keys).OrderBy(k => k).ToList();
+        var physIds = utilMap.Keys.Union(memMap.Keys).OrderBy(k => k, StringComparer.Ordinal).ToList();
         if (physIds.Count == 0) return Array.Empty<OverlayGpuTelemetry>();
 
         var gpus = new List<OverlayGpuTelemetry>(physIds.Count);
         for (int i = 0; i < physIds.Count; i++)
         {
-            int phys = physIds[i];
+            string phys = physIds[i];
             utilMap.TryGetValue(phys, out double u);
             memMap.TryGetValue(phys, out double vram);
 

@@ -29,8 +29,9 @@ public static class StorageService
 
     /// <summary>
     /// Get-PhysicalDisk gives the status, the reliability counters give temperature, wear and
-    /// errors, and a predicted failure is matched to the disk by DeviceId. FriendlyName carries
-    /// trailing blanks, so it is trimmed.
+    /// errors, and a predicted failure is matched to the disk through the PNP device id of the
+    /// Win32_DiskDrive whose Index is the disk's DeviceId. FriendlyName carries trailing blanks, so
+    /// it is trimmed.
     /// </summary>
     public static async Task<IReadOnlyList<DiskHealth>> GetHealthAsync()
     {
@@ -41,14 +42,20 @@ public static class StorageService
                 Get-WmiObject -Namespace root\wmi -Class MSStorageDriver_FailurePredictStatus -ErrorAction SilentlyContinue |
                     ForEach-Object { if ($_.InstanceName) { $fail[$_.InstanceName] = [bool]$_.PredictFailure } }
             } catch {}
+            $pnp = @{}
+            try {
+                Get-WmiObject -Class Win32_DiskDrive -ErrorAction SilentlyContinue |
+                    ForEach-Object { $pnp[[string]$_.Index] = $_.PNPDeviceID }
+            } catch {}
             Get-PhysicalDisk -ErrorAction SilentlyContinue | ForEach-Object {
                 $d = $_
                 $c = $null
                 try { $c = $d | Get-StorageReliabilityCounter -ErrorAction SilentlyContinue } catch {}
                 $predict = ''
-                if ($fail.Count -gt 0 -and $d.DeviceId) {
+                $id = $pnp[[string]$d.DeviceId]
+                if ($fail.Count -gt 0 -and $id) {
                     foreach ($k in $fail.Keys) {
-                        if ($k -like ('*' + $d.DeviceId + '*')) { $predict = $fail[$k]; break }
+                        if ($k.StartsWith($id + '_', [StringComparison]::OrdinalIgnoreCase)) { $predict = $fail[$k]; break }
                     }
                 }
                 $temp = ''

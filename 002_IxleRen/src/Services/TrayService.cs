@@ -83,6 +83,15 @@ namespace IxleRen.Services
         [DllImport("user32.dll", SetLastError = true)]
         private static extern bool DestroyIcon(IntPtr hIcon);
 
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        private static extern int RegisterWindowMessageW(string lpString);
+
+        /// <summary>
+        /// Sent to top-level windows once the taskbar exists, after login or an Explorer restart.
+        /// Registered with the sink window.
+        /// </summary>
+        private static int _taskbarCreatedMessage;
+
         private static HwndSource? _hwndSource;
         private static IntPtr _hIcon;
         private static bool _ownsIcon;
@@ -190,6 +199,7 @@ namespace IxleRen.Services
                     WindowStyle = 0,
                 });
                 _hwndSource.AddHook(WndProc);
+                _taskbarCreatedMessage = RegisterWindowMessageW("TaskbarCreated");
             }
 
             if (_hIcon == IntPtr.Zero)
@@ -221,8 +231,9 @@ namespace IxleRen.Services
             var data = CreateBaseData();
             data.uFlags = NIF_MESSAGE | NIF_ICON | NIF_TIP;
 
-            Shell_NotifyIconW(NIM_ADD, ref data);
-            _iconAdded = true;
+            // A refused add, such as before the taskbar is ready, leaves the flag clear, so the
+            // next call tries again.
+            _iconAdded = Shell_NotifyIconW(NIM_ADD, ref data);
         }
 
         private static void UpdateTooltip()
@@ -300,6 +311,13 @@ namespace IxleRen.Services
                     handled = true;
                     Application.Current?.Dispatcher.BeginInvoke(new Action(OpenTrayMenu));
                 }
+            }
+            else if (msg == _taskbarCreatedMessage && msg != 0)
+            {
+                // A new taskbar has no icon of ours: it is added again if the features still ask
+                // for it.
+                _iconAdded = false;
+                Application.Current?.Dispatcher.BeginInvoke(new Action(() => SyncWithSettings()));
             }
 
             // Zero is returned for every message, so the tray callback always reports success.

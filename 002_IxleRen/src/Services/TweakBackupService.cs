@@ -300,6 +300,10 @@ Write-Output ('hib=' + $hib)
         {
             try
             {
+                // An import only merges, so the key is deleted first: values and subkeys added
+                // since the snapshot would otherwise stay. The first [..] line names the key.
+                var key = File.ReadLines(file).FirstOrDefault(l => l.StartsWith('['))?.Trim().Trim('[', ']');
+                if (!string.IsNullOrEmpty(key)) await CommandRunner.RunProcessAsync("reg.exe", $"delete \"{key}\" /f");
                 var (code, _, _) = await CommandRunner.RunProcessAsync("reg.exe", $"import \"{file}\"");
                 if (code == 0) keys++;
             }
@@ -385,11 +389,21 @@ Write-Output ('hib=' + $hib)
                 var guid = lines.FirstOrDefault()?.Trim();
                 if (!string.IsNullOrWhiteSpace(guid))
                 {
-                    // The import result is ignored. Only the /setactive exit code sets the power
-                    // flag.
-                    await CommandRunner.RunProcessAsync("powercfg.exe", $"/import \"{pow}\"");
+                    // An import over an existing identifier fails and the active scheme cannot be
+                    // deleted. So the saved scheme is first imported as a copy and made active,
+                    // the old scheme is deleted and imported again under its own identifier, and
+                    // the copy is removed. Only the /setactive exit code sets the power flag.
+                    var (_, imported, _) = await CommandRunner.RunProcessAsync("powercfg.exe", $"/import \"{pow}\"");
+                    var copy = System.Text.RegularExpressions.Regex.Match(imported, "[0-9a-fA-F]{8}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{12}").Value;
+                    if (copy.Length > 0)
+                    {
+                        await CommandRunner.RunProcessAsync("powercfg.exe", $"/setactive {copy}");
+                        await CommandRunner.RunProcessAsync("powercfg.exe", $"/delete {guid}");
+                        await CommandRunner.RunProcessAsync("powercfg.exe", $"/import \"{pow}\" {guid}");
+                    }
                     var (c, _, _) = await CommandRunner.RunProcessAsync("powercfg.exe", $"/setactive {guid}");
                     power = c == 0;
+                    if (power && copy.Length > 0) await CommandRunner.RunProcessAsync("powercfg.exe", $"/delete {copy}");
                 }
 
                 // Hibernation is applied even when the GUID line is empty, and only for the exact

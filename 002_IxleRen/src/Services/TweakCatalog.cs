@@ -539,7 +539,7 @@ public static class TweakCatalog
         },
         new TweakEntry
         {
-            Id = "tweak:msi-mode", Title = "MSI Mode (режим прерываний PCI)", Category = "Производительность",
+            Id = "tweak:msi-mode-pci", Title = "MSI Mode (режим прерываний PCI)", Category = "Производительность",
             Kind = TweakKind.Tweak, Route = "optimization",
             Keywords = "msi mode прерывания gpu видеокарта сеть usb pci инпут лаг input lag",
         },
@@ -602,13 +602,13 @@ public static class TweakCatalog
                         // A failure on one process is swallowed so the loop still reaches the
                         // others. One example is a process that has already exited or cannot be
                         // opened.
-                        try { proc.Kill(); proc.WaitForExit(); } catch { }
+                        try { proc.Kill(); proc.WaitForExit(); } catch { } finally { proc.Dispose(); }
                     }
 
                     // Explorer is started again even if some kills failed. Waiting for each exit
                     // first means the new instance starts only after the ones that were closed are
                     // gone.
-                    Process.Start("explorer.exe");
+                    Process.Start("explorer.exe")?.Dispose();
                 });
             },
         },

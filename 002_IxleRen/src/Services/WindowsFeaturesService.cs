@@ -37,7 +37,8 @@ public static class WindowsFeaturesService
             : $"/online /disable-feature /featurename:{safeName} /norestart";
 
         var (code, stdout, stderr) = await CommandRunner.RunProcessAsync("dism.exe", args, null, cancellationToken);
-        if (code != 0)
+        // 3010 is success with a reboot required to finish the change.
+        if (code != 0 && code != 3010)
         {
             // The message is stderr followed by stdout, or stdout alone when stderr is blank.
             throw new InvalidOperationException(string.IsNullOrWhiteSpace(stderr) ? stdout : stderr + stdout);

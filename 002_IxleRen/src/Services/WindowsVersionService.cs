@@ -120,15 +120,27 @@ public static class WindowsVersionService
         }
 
         // Prefix match: "Professional" also accepts ProfessionalN, ProfessionalEducation and
-        // ProfessionalWorkstation. An unread (empty) edition fails.
+        // ProfessionalWorkstation. A higher edition, such as Enterprise or Education for
+        // Professional, is accepted too. An unread (empty) edition fails.
         if (!string.IsNullOrWhiteSpace(requiredEdition)
-            && !EditionId.StartsWith(requiredEdition, StringComparison.OrdinalIgnoreCase))
+            && !EditionId.StartsWith(requiredEdition, StringComparison.OrdinalIgnoreCase)
+            && EditionRank(EditionId) <= EditionRank(requiredEdition))
         {
             return new Availability(false, LocalizationService.TF("Требуется редакция Windows {0} или старше, у вас {1}.", requiredEdition, EditionLabel));
         }
 
         return Availability.Ok;
     }
+
+    /// <summary>
+    /// Home (Core...) is 1, Professional... is 2, Enterprise, Education, IoT Enterprise and Server
+    /// editions are 3, and an empty or other edition is 0.
+    /// </summary>
+    private static int EditionRank(string edition) =>
+        edition.StartsWith("Core", StringComparison.OrdinalIgnoreCase) ? 1
+        : edition.StartsWith("Professional", StringComparison.OrdinalIgnoreCase) ? 2
+        : new[] { "Enterprise", "Education", "IoTEnterprise", "Server" }.Any(e => edition.StartsWith(e, StringComparison.OrdinalIgnoreCase)) ? 3
+        : 0;
 
     private static (string ProductName, int Build, int Ubr, string DisplayVersion, string EditionId) Read()
     {

@@ -110,16 +110,18 @@ public partial class LoginWindow : Window
 
             try
             {
-                // Opens the URL with the shell's default handler. If launching fails, the wait
-                // below still runs.
+                // Opens the URL with the shell's default handler. If launching fails, no login
+                // can follow, so the error is shown instead of waiting.
                 Process.Start(new ProcessStartInfo(AccountService.GetAuthPageUrl(code))
                 {
                     UseShellExecute = true
                 });
             }
-            catch
+            catch (Exception ex)
             {
-                // ignored
+                StatusPanel.Visibility = Visibility.Collapsed;
+                await Dialogs.ShowErrorAsync("Вход через сайт", ex.Message);
+                return;
             }
 
             StatusText.Text = LocalizationService.T("Ожидание входа на сайте…");

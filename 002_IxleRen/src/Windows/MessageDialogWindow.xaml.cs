@@ -103,10 +103,10 @@ public partial class MessageDialogWindow : Window
         }
         else if (e.Key == Key.Enter)
         {
-            // Enter confirms whichever button has focus, Cancel included.
+            // Enter presses the focused button: Cancel cancels, anything else confirms.
             e.Handled = true;
-            Confirmed = true;
-            DialogResult = true;
+            Confirmed = !SecondaryBtn.IsKeyboardFocusWithin;
+            DialogResult = Confirmed;
             Close();
         }
     }

@@ -162,8 +162,9 @@ namespace IxleRen.Windows
             IReadOnlyList<(string label, Func<Task> step)> steps)
         {
             var window = new ProgressWindow(title) { Owner = owner };
-            // The step runner starts before ShowDialog and resumes on the UI thread inside the
-            // dialog's message loop. Close in its finally block ends ShowDialog.
+            // The step runner is started before ShowDialog but yields first, so it runs on the UI
+            // thread inside the dialog's message loop, after the window is shown. Close in its
+            // finally block ends ShowDialog.
             _ = RunStepsAsync(window, steps);
             window.ShowDialog();
             // ShowDialog blocks until the runner has closed the window, so this task is already
@@ -178,6 +179,9 @@ namespace IxleRen.Windows
             int total = Math.Max(1, steps.Count);
             try
             {
+                // Steps that complete synchronously would otherwise close the window before
+                // ShowDialog, which then throws.
+                await Task.Yield();
                 for (int i = 0; i < steps.Count; i++)
                 {
                     // Checked only between steps. A step that is already running is not
@@ -186,7 +190,8 @@ namespace IxleRen.Windows
                     window.Report(i, total, steps[i].label);
                     await steps[i].step();
                 }
-                if (!window.WasCancelled)
+                // A window closed from its title bar stops the steps just like Cancel.
+                if (!window.WasCancelled && !window.IsClosed)
                 {
                     window.Report(total, total, "");
                     window.ResultOk = true;
@@ -247,6 +252,8 @@ namespace IxleRen.Windows
         {
             try
             {
+                // As in RunStepsAsync, the work starts inside ShowDialog.
+                await Task.Yield();
                 await work(window, window.CancellationToken);
                 // Work that returns normally after Cancel was pressed still yields ok = false. The
                 // caller sees cancelled = true.

@@ -38,11 +38,14 @@ public partial class TrayMenuWindow : Window
         // Re-trim own working set after the tray popup closes while the main window is hidden.
         Closed += (_, _) =>
         {
-            // Trim only while the main window is hidden. Background priority lets the close finish
+            // Trim only while the main window is hidden, checked again when the trim runs, since a
+            // menu item may have restored it meanwhile. Background priority lets the close finish
             // first.
             if (Application.Current?.MainWindow is { IsVisible: false })
-                Dispatcher.BeginInvoke(new System.Action(RamCleanerService.TrimOwnProcessMemory),
-                    DispatcherPriority.Background);
+                Dispatcher.BeginInvoke(new System.Action(() =>
+                {
+                    if (Application.Current?.MainWindow is { IsVisible: false }) RamCleanerService.TrimOwnProcessMemory();
+                }), DispatcherPriority.Background);
         };
     }
 
