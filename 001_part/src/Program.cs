@@ -26,10 +26,10 @@ internal static class SetupApp
             // 0x24 is a Yes/No box with a question icon, and 6 is the Yes result. Any other answer
             // exits with code 0 and changes nothing.
             if (MessageBox(0, Text(language, "Install G-Score for PC?\n\nThe program will be copied to Program Files and a desktop shortcut will be created.", "安装 G-Score for PC？\n\n程序会复制到 Program Files，并在桌面创建快捷方式。", "Установить G-Score for PC?\n\nПрограмма будет скопирована в Program Files, а на рабочем столе появится ярлык."), "G-Score for PC", 0x24u) != 6) return 0;
-            // Running copies are closed so extraction can overwrite their files. Kill(true) also
-            // ends child processes. A process that has already exited or cannot be killed is
-            // skipped.
-            foreach (var process in Process.GetProcessesByName("G-Score for PC")) try { process.Kill(true); } catch { }
+            // Running copies are closed, and waited for, so extraction can overwrite their files.
+            // Kill(true) also ends child processes. A process that has already exited or cannot be
+            // killed is skipped.
+            foreach (var process in Process.GetProcessesByName("G-Score for PC")) try { process.Kill(true); process.WaitForExit(); } catch { }
             var dest = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "G-Score for PC");
             Directory.CreateDirectory(dest);
             var temp = Path.Combine(Path.GetTempPath(), "gscore-payload.zip");
