@@ -13,7 +13,7 @@ public class StartTests
     {
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "IxleRen.slnx"))) root = root.Parent!;
-        var startupUri = XDocument.Load(Path.Combine(root.FullName, "002_IxleRen", "src", "App.xaml")).Root!.Attribute("StartupUri")!.Value;
+        var startupUri = XDocument.Load(Path.Combine(root.FullName, "IxleRen", "src", "App.xaml")).Root!.Attribute("StartupUri")!.Value;
 
         using var resources = typeof(AppSettings).Assembly.GetManifestResourceStream("G-Score for PC.g.resources")!;
         var names = new ResourceReader(resources).Cast<DictionaryEntry>().Select(e => (string)e.Key).ToList();
