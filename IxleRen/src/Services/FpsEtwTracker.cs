@@ -207,7 +207,7 @@ public sealed class FpsEtwTracker : IDisposable
         if (pid == 0 || pid != _targetPid) return;
 
         var providerId = record.EventHeader.ProviderId;
-        ushort opcode = record.EventHeader.EventDescriptor.Id;
+        ushort eventId = record.EventHeader.EventDescriptor.Id;
         long qpcTick = record.EventHeader.TimeStamp;
         // Header timestamps are QPC ticks because ClientContext is 1 at session start. That is the
         // same clock as Stopwatch.GetTimestamp, so the fallback and the comparisons in Sample
@@ -221,7 +221,7 @@ public sealed class FpsEtwTracker : IDisposable
         // drops the other.
         ulong swapChainKey = 0;
 
-        if (providerId == DxgiProvider && opcode == 42)
+        if (providerId == DxgiProvider && eventId == 42)
         {
             streamKind = StreamKind.Dxgi;
             // Pointer width comes from the event header, not from this process, because the
@@ -242,7 +242,7 @@ public sealed class FpsEtwTracker : IDisposable
             }
             _lastDxgiOrD3d9Tick = qpcTick;
         }
-        else if (providerId == D3d9Provider && opcode == 1)
+        else if (providerId == D3d9Provider && eventId == 1)
         {
             streamKind = StreamKind.D3d9;
             bool is32bit = (record.EventHeader.Flags & 0x20) != 0; // EVENT_HEADER_FLAG_32_BIT_HEADER
@@ -255,7 +255,7 @@ public sealed class FpsEtwTracker : IDisposable
             }
             _lastDxgiOrD3d9Tick = qpcTick;
         }
-        else if (providerId == DxgKrnlProvider && opcode == 184)
+        else if (providerId == DxgKrnlProvider && eventId == 184)
         {
             // If DXGI or D3d9 has been active recently (within 2 s),
             // skip — their per-event parsing is more reliable.
@@ -331,7 +331,7 @@ public sealed class FpsEtwTracker : IDisposable
 
         // Set when a live DXGI or D3d9 stream exists; DxgKrnl streams are
         // then left out of the selection.
-        bool hasKernelTraffic = false;
+        bool hasDxgiOrD3d9Traffic = false;
 
         lock (_sync)
         {
@@ -345,7 +345,7 @@ public sealed class FpsEtwTracker : IDisposable
                 bool live = now - kvp.Value.LastTick <= staleThreshold
                          && kvp.Value.Count >= 2
                          && kvp.Key.Kind is StreamKind.Dxgi or StreamKind.D3d9;
-                if (live) { hasKernelTraffic = true; break; }
+                if (live) { hasDxgiOrD3d9Traffic = true; break; }
             }
 
             foreach (var kvp in _streams)
@@ -354,20 +354,20 @@ public sealed class FpsEtwTracker : IDisposable
                 if (stream.Count < 2) continue;
                 if (now - stream.LastTick > staleThreshold)
                     continue; // stale (idle, no current frames)
-                if (hasKernelTraffic && kvp.Key.Kind == StreamKind.DxgKrnl)
+                if (hasDxgiOrD3d9Traffic && kvp.Key.Kind == StreamKind.DxgKrnl)
                     continue; // DxgKrnl events must not compete with DXGI/D3d9 frames
 
                 // Count events in the last 1 s of the ring.
                 // Anchoring at the ring max (not wall clock) keeps the window
                 // populated even after the source pauses.
                 long anchor = stream.LastTick - windowThreshold;
-                int wn = 0;
+                int windowEventCount = 0;
                 for (int i = 0; i < stream.Count; i++)
-                    if (stream.Timestamps[i] >= anchor) wn++;
+                    if (stream.Timestamps[i] >= anchor) windowEventCount++;
                 // Strict comparison keeps the first stream seen when window counts tie.
-                if (wn > bestWindowCount)
+                if (windowEventCount > bestWindowCount)
                 {
-                    bestWindowCount = wn;
+                    bestWindowCount = windowEventCount;
                     bestStream = stream;
                 }
             }
@@ -400,13 +400,13 @@ public sealed class FpsEtwTracker : IDisposable
 
         // Coalesce sub-200 μs event gaps — bursts of back-to-back events
         // would otherwise pollute the frametimes.
-        double minGapMs = 0.2 / ticksPerMs;
+        double minGapTicks = 0.2 / ticksPerMs;
         var filtered = new List<long>(bestCount - slicerStart);
         filtered.Add(bestSnapshot[slicerStart]);
         for (int i = slicerStart + 1; i < bestCount; i++)
         {
             // Compare against the last kept event.
-            if (bestSnapshot[i] - filtered[filtered.Count - 1] >= minGapMs)
+            if (bestSnapshot[i] - filtered[filtered.Count - 1] >= minGapTicks)
                 filtered.Add(bestSnapshot[i]);
         }
         if (filtered.Count < 2)
@@ -423,29 +423,29 @@ public sealed class FpsEtwTracker : IDisposable
         int idx = filtered.Count - 2;
         while (idx > 0 && filtered[idx] > windowStart) idx--;
         int windowCount = filtered.Count - 1 - idx;
-        double windowSec = (filtered[filtered.Count - 1] - filtered[idx]) * ticksPerMs;
-        // windowSec holds milliseconds. Example: 60 intervals spanning 1000 ms give 16.7 ms and 60
-        // fps. Spans of 0.1 ms or less fall back to the newest single frametime.
-        double avgFrametime = windowCount > 0 && windowSec > 0.1
-            ? (windowSec / windowCount)
+        double windowMs = (filtered[filtered.Count - 1] - filtered[idx]) * ticksPerMs;
+        // Example: 60 intervals spanning 1000 ms give 16.7 ms and 60 fps. Spans of 0.1 ms or less
+        // fall back to the newest single frametime.
+        double avgFrametime = windowCount > 0 && windowMs > 0.1
+            ? (windowMs / windowCount)
             : frametimesMs[^1];
         // Frametimes of 0.05 ms or less report 0 fps instead of dividing by a near-zero value.
-        double maxFps = avgFrametime > 0.05 ? 1000.0 / avgFrametime : 0;
+        double averageFps = avgFrametime > 0.05 ? 1000.0 / avgFrametime : 0;
 
         // Framerate history for the HUD background sparkline, built from the
         // frametimes in their original order.
         int maxBars = Math.Min(numFrames, 44);
-        var fphHistory = new double[maxBars];
+        var framerateHistory = new double[maxBars];
         for (int bi = 0; bi < maxBars; bi++)
         {
             int from = (int)Math.Floor((double)bi * numFrames / maxBars);
             int to = (int)Math.Floor((double)(bi + 1) * numFrames / maxBars);
             if (to <= from) to = from + 1;
-            double totalTicks = 0;
+            double totalMs = 0;
             for (int j = from; j < to && j < numFrames; j++)
-                totalTicks += frametimesMs[j];
-            double avgMsForSlice = totalTicks / Math.Max(1, (to - from));
-            fphHistory[bi] = avgMsForSlice > 0.05 ? Math.Round(1000.0 / avgMsForSlice, 1) : 0;
+                totalMs += frametimesMs[j];
+            double avgMsForSlice = totalMs / Math.Max(1, (to - from));
+            framerateHistory[bi] = avgMsForSlice > 0.05 ? Math.Round(1000.0 / avgMsForSlice, 1) : 0;
         }
 
         // 1% low = FPS at the 99th-percentile frametime of the sliced frames.
@@ -455,14 +455,14 @@ public sealed class FpsEtwTracker : IDisposable
         int p99Idx = Math.Clamp((int)Math.Ceiling(numFrames * 0.99) - 1, 0, numFrames - 1);
         double low1pct = frametimesMs[p99Idx];
         // A frametime of 0.05 ms or less falls back to the average fps.
-        double low1pctFps = low1pct > 0.05 ? 1000.0 / low1pct : maxFps;
+        double low1pctFps = low1pct > 0.05 ? 1000.0 / low1pct : averageFps;
 
         return new FrameMetrics(
-            Fps: Math.Round(maxFps, 0),
+            Fps: Math.Round(averageFps, 0),
             FrametimeMs: Math.Round(avgFrametime, 1),
             Low1PercentFps: Math.Round(low1pctFps, 0),
             ProcessName: _targetProcessName,
-            FramerateHistory: fphHistory
+            FramerateHistory: framerateHistory
         );
     }
 
@@ -479,8 +479,7 @@ public sealed class FpsEtwTracker : IDisposable
         {
             nint hWnd = GetForegroundWindow();
             if (hWnd == nint.Zero) return;
-            uint pid;
-            GetWindowThreadProcessId(hWnd, out pid);
+            GetWindowThreadProcessId(hWnd, out uint pid);
             // The overlay's own pid is ignored so focusing the HUD keeps the game as target. An
             // unchanged pid returns early so its streams are kept.
             if (pid == 0 || pid == _selfPid || pid == _targetPid) return;

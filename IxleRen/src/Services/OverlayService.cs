@@ -131,11 +131,10 @@ public static class OverlayService
         }
 
         ulong idleDelta   = currIdle   - _prevIdle;
-        ulong userDelta   = (currKernel - _prevKernel) + (currUser - _prevUser);
         // GetSystemTimes counts idle time inside kernel time, so kernel plus user is the whole
         // elapsed CPU time and idle is later subtracted from it. Example: kernel Δ 700, user Δ
         // 300, idle Δ 600 gives busy 1000 and load (1000 − 600) / 1000 = 40 %.
-        ulong busyDelta   = userDelta; // Kernel enthält Idle bereits (Windows-Semantik)
+        ulong busyDelta   = (currKernel - _prevKernel) + (currUser - _prevUser); // Kernel enthält Idle bereits (Windows-Semantik)
 
         _prevIdle   = currIdle;
         _prevKernel = currKernel;
@@ -160,11 +159,11 @@ public static class OverlayService
         if (!GetPerformanceInfo(out var pi, Marshal.SizeOf<PerformanceInformation>()) || pi.PhysicalTotal <= 0)
             return (0, 0, 0);
 
-        long pageSize = (long)pi.PageSize;
+        long pageSize = pi.PageSize;
         // GetPerformanceInfo reports memory in pages. Example: 4,194,304 pages × 4096 bytes = 16
         // GiB.
-        long totalBytes = (long)pi.PhysicalTotal * pageSize;
-        long freeBytes = (long)pi.PhysicalAvailable * pageSize;
+        long totalBytes = pi.PhysicalTotal * pageSize;
+        long freeBytes = pi.PhysicalAvailable * pageSize;
         long usedBytes = Math.Max(0, totalBytes - freeBytes);
 
         const double gib = 1024.0 * 1024.0 * 1024.0;
@@ -224,13 +223,13 @@ public static class OverlayService
         double sum = 0;
         for (int i = 0; i < actual; i++)
         {
-            long idleΔ   = _currCoreBuf[i].IdleTime - _prevCoreBuf[i].IdleTime;
-            long kernelΔ = _currCoreBuf[i].KernelTime - _prevCoreBuf[i].KernelTime;
-            long userΔ   = _currCoreBuf[i].UserTime - _prevCoreBuf[i].UserTime;
-            long busyΔ   = kernelΔ + userΔ;
+            long idleDelta   = _currCoreBuf[i].IdleTime - _prevCoreBuf[i].IdleTime;
+            long kernelDelta = _currCoreBuf[i].KernelTime - _prevCoreBuf[i].KernelTime;
+            long userDelta   = _currCoreBuf[i].UserTime - _prevCoreBuf[i].UserTime;
+            long busyDelta   = kernelDelta + userDelta;
             // The per-core form of the same rule: kernel already contains idle. Signed longs and
-            // the busyΔ > 0 guard make a zero or negative interval read as 0 %.
-            double load  = busyΔ > 0 ? (double)(busyΔ - Math.Min(busyΔ, idleΔ)) / busyΔ * 100.0 : 0;
+            // the busyDelta > 0 guard make a zero or negative interval read as 0 %.
+            double load  = busyDelta > 0 ? (double)(busyDelta - Math.Min(busyDelta, idleDelta)) / busyDelta * 100.0 : 0;
             load         = Math.Clamp(Math.Round(load, 0), 0, 100);
             _coreLoadsCache[i] = load;
             sum += load;
@@ -544,7 +543,7 @@ public static class OverlayService
                 }
 
                 double gpu   = 0;
-                double? nvTemp = null;
+                double? gpuTemp = null;
                 OverlayGpuTelemetry[]? gpus = null;
                 bool useDetailedGpu = needPerCore && cfg.ShowDetailedGpu && (cfg.ShowGpu || cfg.ShowGpuTemp);
 
@@ -552,14 +551,14 @@ public static class OverlayService
                 {
                     if (useDetailedGpu)
                     {
-                        // Neue Version: Read detailed list (NVAPI/NVML)
-                        var nvls = NvmlGpuReader.TryReadAll();
-                        if (nvls.Count > 0)
+                        // Detailed list (NVML)
+                        var nvidiaGpus = NvmlGpuReader.TryReadAll();
+                        if (nvidiaGpus.Count > 0)
                         {
-                            gpu   = nvls[0].UtilizationPercent;
-                            nvTemp = nvls[0].TemperatureCelsius;
+                            gpu   = nvidiaGpus[0].UtilizationPercent;
+                            gpuTemp = nvidiaGpus[0].TemperatureCelsius;
                             
-                            var list = new List<OverlayGpuTelemetry>(nvls.Count + 1);
+                            var list = new List<OverlayGpuTelemetry>(nvidiaGpus.Count + 1);
 
                             // WMI queries are slow, so they run at most every 2 s on the thread
                             // pool. In between, the cached list is reused.
@@ -576,7 +575,7 @@ public static class OverlayService
                             if (_cachedWmiGpus is not null && _cachedWmiGpus.Length > 1)
                             {
                                 // WMI GPUs (iGPUs)
-                                int wmiCount = _cachedWmiGpus.Length - nvls.Count;
+                                int wmiCount = _cachedWmiGpus.Length - nvidiaGpus.Count;
                                 for (int i = 0; i < wmiCount; i++)
                                 {
                                     var wmi = _cachedWmiGpus[i];
@@ -586,7 +585,7 @@ public static class OverlayService
                                 }
                             }
 
-                            foreach (var n in nvls)
+                            foreach (var n in nvidiaGpus)
                             {
                                 list.Add(new OverlayGpuTelemetry(
                                     Index: list.Count + 1,
@@ -608,10 +607,10 @@ public static class OverlayService
                                 _lastWmiGpuUtc = DateTime.UtcNow;
                                 _cachedWmiGpus = await Task.Run(ReadWmiGpusDetailed, ct);
                                 
-                                var amdLs = await Task.Run(AmdIntelGpuReader.TryRead, ct);
-                                if (amdLs != null)
+                                var amdIntelGpu = await Task.Run(AmdIntelGpuReader.TryRead, ct);
+                                if (amdIntelGpu != null)
                                 {
-                                    _cachedAltGpuTemp = amdLs.TemperatureCelsius;
+                                    _cachedAltGpuTemp = amdIntelGpu.TemperatureCelsius;
                                     // Set temp/util on first GPU
                                     if (_cachedWmiGpus.Length > 0)
                                     {
@@ -620,11 +619,11 @@ public static class OverlayService
                                         // and power from the AMD/Intel reader replace the WMI
                                         // values only where that reader returned one.
                                         _cachedWmiGpus[0] = g with {
-                                            UtilizationPercent = g.UtilizationPercent > 0 ? g.UtilizationPercent : (amdLs.UtilizationPercent ?? 0),
-                                            TempC = amdLs.TemperatureCelsius ?? g.TempC,
-                                            CoreClockMhz = amdLs.CoreClockMhz ?? g.CoreClockMhz,
-                                            MemClockMhz = amdLs.MemClockMhz ?? g.MemClockMhz,
-                                            PowerWatts = amdLs.PowerWatts ?? g.PowerWatts
+                                            UtilizationPercent = g.UtilizationPercent > 0 ? g.UtilizationPercent : (amdIntelGpu.UtilizationPercent ?? 0),
+                                            TempC = amdIntelGpu.TemperatureCelsius ?? g.TempC,
+                                            CoreClockMhz = amdIntelGpu.CoreClockMhz ?? g.CoreClockMhz,
+                                            MemClockMhz = amdIntelGpu.MemClockMhz ?? g.MemClockMhz,
+                                            PowerWatts = amdIntelGpu.PowerWatts ?? g.PowerWatts
                                         };
                                     }
                                     else
@@ -632,41 +631,41 @@ public static class OverlayService
                                         // When WMI found no adapter, a single entry is built from
                                         // the AMD/Intel reader alone.
                                         _cachedWmiGpus = new[] {
-                                            new OverlayGpuTelemetry(1, amdLs.UtilizationPercent ?? 0, amdLs.TemperatureCelsius, null, null, amdLs.CoreClockMhz, amdLs.MemClockMhz, amdLs.PowerWatts)
+                                            new OverlayGpuTelemetry(1, amdIntelGpu.UtilizationPercent ?? 0, amdIntelGpu.TemperatureCelsius, null, null, amdIntelGpu.CoreClockMhz, amdIntelGpu.MemClockMhz, amdIntelGpu.PowerWatts)
                                         };
                                     }
                                 }
                                 _cachedWmiGpu = _cachedWmiGpus.Length > 0 ? _cachedWmiGpus[0].UtilizationPercent : 0;
                             }
                             gpu = _cachedWmiGpu;
-                            nvTemp = _cachedAltGpuTemp;
+                            gpuTemp = _cachedAltGpuTemp;
                             gpus = _cachedWmiGpus;
                         }
                     }
                     else
                     {
-                        // Alte Version: Reader verwenden
-                        var ls = NvmlGpuReader.TryRead();
-                        if (ls is not null)
+                        // One GPU from the readers
+                        var nvidiaGpu = NvmlGpuReader.TryRead();
+                        if (nvidiaGpu is not null)
                         {
-                            gpu   = ls.UtilizationPercent;
-                            nvTemp = ls.TemperatureCelsius;
+                            gpu   = nvidiaGpu.UtilizationPercent;
+                            gpuTemp = nvidiaGpu.TemperatureCelsius;
                         }
                         else
                         {
                             if ((DateTime.UtcNow - _lastWmiGpuUtc).TotalSeconds >= 2.0)
                             {
                                 _lastWmiGpuUtc = DateTime.UtcNow;
-                                var amdLs = await Task.Run(AmdIntelGpuReader.TryRead, ct);
-                                _cachedAltGpuTemp = amdLs?.TemperatureCelsius;
+                                var amdIntelGpu = await Task.Run(AmdIntelGpuReader.TryRead, ct);
+                                _cachedAltGpuTemp = amdIntelGpu?.TemperatureCelsius;
                                 // With only the temperature enabled, the load is left at 0. The
                                 // WMI sum is queried only when the AMD/Intel reader gives no load.
                                 _cachedWmiGpu = cfg.ShowGpu
-                                    ? (amdLs?.UtilizationPercent ?? await Task.Run(ReadWmiGpuPercent, ct))
+                                    ? (amdIntelGpu?.UtilizationPercent ?? await Task.Run(ReadWmiGpuPercent, ct))
                                     : 0;
                             }
                             gpu = _cachedWmiGpu;
-                            nvTemp = _cachedAltGpuTemp;
+                            gpuTemp = _cachedAltGpuTemp;
                         }
                     }
                 }
@@ -687,7 +686,7 @@ public static class OverlayService
                     CpuPercent: cpu,
                     CpuTempC: cfg.ShowCpuTemp ? _cachedCpuTemp : null,
                     GpuPercent: gpu,
-                    GpuTempC: cfg.ShowGpuTemp ? nvTemp : null,
+                    GpuTempC: cfg.ShowGpuTemp ? gpuTemp : null,
                     RamUsedGb: ramUsedGb,
                     RamTotalGb: ramTotalGb,
                     RamPercent: ramPct,

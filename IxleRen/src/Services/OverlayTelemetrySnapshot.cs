@@ -1,5 +1,3 @@
-#nullable enable
-
 namespace IxleRen.Services
 {
     /// <summary>
