@@ -129,7 +129,7 @@ public static class ThemeApplier
         var light = IsLightTheme;
 
         // Text colour drawn on accent fills: white unless a theme needs a darker tone.
-        Brush a11yBtnBg = Hex("#ffffff");
+        Brush accentText = Hex("#ffffff");
 
         Brush background, sidebar, surface, surfaceAlt, border, borderSub;
         Brush accent, accentSoft, iconAccent, navActiveBg;
@@ -152,7 +152,7 @@ public static class ThemeApplier
                 text       = Hex("#f0fdfa");
                 textMuted  = Hex("#93adb8");
                 hover      = Hex("#12FFFFFF");
-                a11yBtnBg = Hex("#042f2e");
+                accentText = Hex("#042f2e");
                 break;
             case ThemeGraphite:
                 background = Hex("#19191b");
@@ -200,7 +200,7 @@ public static class ThemeApplier
                 text       = Hex("#453520");
                 textMuted  = Hex("#7e6744");
                 hover      = Hex("#0F000000");
-                a11yBtnBg = Hex("#4d2033");
+                accentText = Hex("#4d2033");
                 break;
             case ThemeIos:
                 background = Hex("#0b0b0d");
@@ -341,7 +341,7 @@ public static class ThemeApplier
         SetBrush("App.Text", text);
         SetBrush("App.TextMuted", textMuted);
         SetBrush("App.Hover", hover);
-        SetBrush("App.AccentText", a11yBtnBg);
+        SetBrush("App.AccentText", accentText);
         SetBrush("App.Success", success);
         SetBrush("App.SuccessSoft", successSoft);
         SetBrush("App.Warning", warning);
@@ -368,7 +368,7 @@ public static class ThemeApplier
         try
         {
             ApplyWpfUiOverrides(background, sidebar, surface, surfaceAlt, border, accent,
-                accentSoft, text, textMuted, hover, accentText: a11yBtnBg);
+                accentSoft, text, textMuted, hover, accentText);
         }
         catch
         {

@@ -6,7 +6,6 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Runtime.InteropServices;
 using IxleRen.Services;
-using MediaE = System.Windows.Media.Effects;
 
 namespace IxleRen.Windows;
 
@@ -438,7 +437,7 @@ public partial class OverlayWindow : Window
             // The colour follows the current FPS, falling back to the newest sample. The
             // thresholds are 60 FPS for good, 30 for warning, and red below 30.
             double curVal = currentFps > 0 ? currentFps : history[history.Length - 1];
-            Brush threadColor = curVal >= 60 ? TelemetryGpuLabel : (curVal >= 30 ? _warnBrush : TelemetryFpsLabel);
+            Brush lineColor = curVal >= 60 ? TelemetryGpuLabel : (curVal >= 30 ? _warnBrush : TelemetryFpsLabel);
             Brush fillColor = curVal >= 60 ? GraphGoodFill : (curVal >= 30 ? GraphWarnFill : GraphLowFill);
 
             canvas.Children.Add(new System.Windows.Shapes.Polygon
@@ -449,7 +448,7 @@ public partial class OverlayWindow : Window
             canvas.Children.Add(new System.Windows.Shapes.Polyline
             {
                 Points = linePoints,
-                Stroke = threadColor,
+                Stroke = lineColor,
                 StrokeThickness = 1.9,
                 StrokeLineJoin = PenLineJoin.Round,
                 StrokeStartLineCap = PenLineCap.Round,
@@ -794,8 +793,7 @@ public partial class OverlayWindow : Window
             _valueBrush = text;
             _accentBrush = accent;
             _goodBrush = Application.Current.Resources["App.Success"] as System.Windows.Media.Brush ?? _accentBrush;
-            _warnBrush = Application.Current.Resources["App.Warning"] as System.Windows.Media.Brush;
-            _warnBrush ??= Brushes.Gold;
+            _warnBrush = Application.Current.Resources["App.Warning"] as System.Windows.Media.Brush ?? Brushes.Gold;
             _dangerBrush = Application.Current.Resources["App.Danger"] as System.Windows.Media.Brush ?? TelemetryCritBrush;
         }
         else
@@ -992,8 +990,8 @@ public partial class OverlayWindow : Window
     /// A small, nearly opaque shadow works as an outline so text stays readable over any game
     /// scene. The card shadow is larger and softer.
     /// </summary>
-    private static readonly MediaE.DropShadowEffect TextOutlineShadow = CreateShadow(3, 1.5, 0.96);
-    private static readonly MediaE.DropShadowEffect CardSoftShadow = CreateShadow(16, 3, 0.42);
+    private static readonly DropShadowEffect TextOutlineShadow = CreateShadow(3, 1.5, 0.96);
+    private static readonly DropShadowEffect CardSoftShadow = CreateShadow(16, 3, 0.42);
 
     /// <summary>
     /// Frozen brushes and effects are immutable and can be shared by every element and instance
@@ -1028,9 +1026,9 @@ public partial class OverlayWindow : Window
     private static readonly Brush GraphWarnFill = FreezeGradient(Color.FromArgb(85, 251, 191, 36), Color.FromArgb(8, 251, 191, 36));
     private static readonly Brush GraphLowFill = FreezeGradient(Color.FromArgb(85, 251, 113, 133), Color.FromArgb(8, 251, 113, 133));
 
-    private static MediaE.DropShadowEffect CreateShadow(double blur, double depth, double opacity)
+    private static DropShadowEffect CreateShadow(double blur, double depth, double opacity)
     {
-        var shadow = new MediaE.DropShadowEffect
+        var shadow = new DropShadowEffect
         {
             BlurRadius = blur, ShadowDepth = depth, Direction = 315,
             Opacity = opacity, Color = Colors.Black
@@ -1162,8 +1160,8 @@ public partial class OverlayWindow : Window
         {
             var cpuText = $"{data.CpuPercent:0}%{(s.ShowCpuTemp && data.CpuTempC != null ? $" · {data.CpuTempC.Value:0}°C" : "")}";
             // The value turns to the warning colour from 90% CPU load; GPU uses 95% below.
-            var tempBrush = data.CpuPercent >= 90 ? _warnBrush : _valueBrush;
-            items.Add(new MetricChip("CPU", cpuText, tempBrush, DotCpuBrush));
+            var loadBrush = data.CpuPercent >= 90 ? _warnBrush : _valueBrush;
+            items.Add(new MetricChip("CPU", cpuText, loadBrush, DotCpuBrush));
         }
         else if (s.ShowCpuTemp)
         {
@@ -1172,8 +1170,8 @@ public partial class OverlayWindow : Window
         if (s.ShowGpu)
         {
             var gpuText = $"{data.GpuPercent:0}%{(s.ShowGpuTemp && data.GpuTempC != null ? $" · {data.GpuTempC.Value:0}°C" : "")}";
-            var tempBrush = data.GpuPercent >= 95 ? _warnBrush : _valueBrush;
-            items.Add(new MetricChip("GPU", gpuText, tempBrush, DotGpuBrush));
+            var loadBrush = data.GpuPercent >= 95 ? _warnBrush : _valueBrush;
+            items.Add(new MetricChip("GPU", gpuText, loadBrush, DotGpuBrush));
         }
         else if (s.ShowGpuTemp)
         {
@@ -1212,29 +1210,29 @@ public partial class OverlayWindow : Window
         // from the screen edge. Example: a 220 px wide window at TopRight on a 1920 px screen gets
         // Left = 1920 - 220 - 6 = 1694, so the card's right edge lands at 1694 + 220 - 10 = 1904,
         // which is 16 px from the edge.
-        double border = Math.Max(2, 16 - edgePad);
+        double edgeMargin = Math.Max(2, 16 - edgePad);
         // Bottom placements keep the visible card 56 px above the bottom edge of the primary
         // screen.
         double bottomClearance = Math.Max(2, 56 - edgePad);
         switch (s.Position)
         {
             case OverlayPosition.TopRight:
-                // Max(border, ...) pins the window to the left edge instead of a negative Left
+                // Max(edgeMargin, ...) pins the window to the left edge instead of a negative Left
                 // when it is wider than the screen.
-                Left = Math.Max(border, screenW - width - border);
-                Top = border;
+                Left = Math.Max(edgeMargin, screenW - width - edgeMargin);
+                Top = edgeMargin;
                 break;
             case OverlayPosition.BottomLeft:
-                Left = border;
-                Top = Math.Max(border, screenH - height - bottomClearance);
+                Left = edgeMargin;
+                Top = Math.Max(edgeMargin, screenH - height - bottomClearance);
                 break;
             case OverlayPosition.BottomRight:
-                Left = Math.Max(border, screenW - width - border);
-                Top = Math.Max(border, screenH - height - bottomClearance);
+                Left = Math.Max(edgeMargin, screenW - width - edgeMargin);
+                Top = Math.Max(edgeMargin, screenH - height - bottomClearance);
                 break;
             case OverlayPosition.TopCenter:
-                Left = Math.Max(border, (screenW - width) / 2);
-                Top = border;
+                Left = Math.Max(edgeMargin, (screenW - width) / 2);
+                Top = edgeMargin;
                 break;
             case OverlayPosition.Custom:
                 // Saved coordinates are clamped so the whole window stays on the primary screen,
@@ -1245,8 +1243,8 @@ public partial class OverlayWindow : Window
                 Top = Math.Clamp(s.CustomTop, 0, Math.Max(0, screenH - height));
                 break;
             default:
-                Left = border;
-                Top = border;
+                Left = edgeMargin;
+                Top = edgeMargin;
                 break;
         }
     }
