@@ -95,7 +95,7 @@ public partial class SystemRecoveryPage : Page
     {
         var owner = Window.GetWindow(this);
         var description = LocalizationService.T("Точка восстановления G-Score");
-        var result = await ProgressWindow.RunIndeterminateAsync(owner, LocalizationService.T("Создание точки восстановления"),
+        var (ok, error, _) = await ProgressWindow.RunIndeterminateAsync(owner, LocalizationService.T("Создание точки восстановления"),
             LocalizationService.T("Windows сохраняет состояние системы… это может занять до минуты."), async (window, token) =>
             {
                 if (!await DiagnosticsService.CreateRestorePointAsync(description))
@@ -105,7 +105,6 @@ public partial class SystemRecoveryPage : Page
                     throw new Exception(LocalizationService.T("Windows не создала точку восстановления. Проверьте, включена ли защита системы и есть ли свободное место на диске C:."));
                 }
             });
-        var (ok, error, _) = result;
         // The list is reloaded whatever the outcome, before any dialog is shown.
         await LoadRestorePointsAsync();
         // When the run fails without an error message, no dialog is shown.
@@ -122,7 +121,7 @@ public partial class SystemRecoveryPage : Page
     private async void Compact_Click(object sender, RoutedEventArgs e)
     {
         var owner = Window.GetWindow(this);
-        var result = await ProgressWindow.RunIndeterminateAsync(owner, LocalizationService.T("Сжатие системы (CompactOS)"),
+        var (ok, error, _) = await ProgressWindow.RunIndeterminateAsync(owner, LocalizationService.T("Сжатие системы (CompactOS)"),
             LocalizationService.T("Сжатие системного раздела… это может занять несколько минут."), async (window, token) =>
             {
                 // Each output line becomes the progress window's status text. The token lets the
@@ -135,7 +134,6 @@ public partial class SystemRecoveryPage : Page
                     throw new Exception(string.IsNullOrWhiteSpace(err) ? output : err + output);
                 }
             });
-        var (ok, error, _) = result;
         if (ok)
         {
             await Dialogs.ShowInfoAsync("Готово", "Команда сжатия выполнена.");
@@ -221,7 +219,7 @@ public partial class SystemRecoveryPage : Page
         // Assigned inside the progress callback and read after the await. It stays 0 if the
         // callback never sets it.
         double freedMb = 0;
-        var result = await ProgressWindow.RunIndeterminateAsync(owner, LocalizationService.T("Очистка кэша обновлений"),
+        var (ok, error, _) = await ProgressWindow.RunIndeterminateAsync(owner, LocalizationService.T("Очистка кэша обновлений"),
             LocalizationService.T("Идёт очистка устаревших пакетов обновлений…"), async (window, token) =>
             {
                 freedMb = await SystemStorageTweaksService.CleanWinSxSAndUpdateCacheAsync(line => window.SetIndeterminate(true, line), token);
@@ -229,7 +227,6 @@ public partial class SystemRecoveryPage : Page
         // The status is refreshed whether or not cleanup succeeded, so the cache size label is
         // re-measured.
         InitializeStorageAndPowerControls();
-        var (ok, error, _) = result;
         if (ok)
         {
             await Dialogs.ShowInfoAsync(LocalizationService.T("Готово"),
@@ -474,12 +471,11 @@ public partial class SystemRecoveryPage : Page
         // Set inside the progress callback. It stays null if creation never returns a name, and is
         // then shown as empty.
         string? createdName = null;
-        var result = await ProgressWindow.RunIndeterminateAsync(owner, LocalizationService.T("Создание снимка"),
+        var (ok, error, _) = await ProgressWindow.RunIndeterminateAsync(owner, LocalizationService.T("Создание снимка"),
             LocalizationService.T("Сохраняем реестр, службы, задачи, hosts, схему питания и загрузчик…"), async (window, token) =>
             {
                 createdName = await TweakBackupService.CreateAsync();
             });
-        var (ok, error, _) = result;
         // The snapshot list is refreshed only after a successful creation.
         if (!ok)
         {

@@ -180,23 +180,22 @@ public static class BenchmarkService
         var target = new long[1 << 24];
         for (var i = 0; i < source.Length; i++) source[i] = i;
         var sw = Stopwatch.StartNew();
-        long elements = 0;
+        long bytes = 0;
         while (sw.ElapsedMilliseconds < 800)
         {
             ct.ThrowIfCancellationRequested();
             for (var i = 0; i < source.Length; i++)
             {
                 target[i] = source[i] + 1;
-                // This counts bytes, not elements. Each slot is one 8-byte read plus one 8-byte
-                // write, so a full pass adds 256 MiB.
-                elements += 16; // 8 + 8 байт
+                // Each slot is one 8-byte read plus one 8-byte write, so a full pass adds 256 MiB.
+                bytes += 16; // 8 + 8 байт
             }
         }
         sw.Stop();
         _sink = target[0];
         // The byte count is divided by 1024³: for example, 10 passes (2.5 GiB) in 1.0 s give 2.5.
         // Time is checked only between full passes, so a run can exceed 800 ms by up to one pass.
-        return Math.Round(elements / Math.Max(0.001, sw.Elapsed.TotalSeconds) / 1024.0 / 1024.0 / 1024.0, 2);
+        return Math.Round(bytes / Math.Max(0.001, sw.Elapsed.TotalSeconds) / 1024.0 / 1024.0 / 1024.0, 2);
     }
 
     static async Task<(double write, double read)> MeasureDiskAsync(CancellationToken ct)
@@ -273,7 +272,7 @@ public static class BenchmarkService
 
     // ---- результаты ----
 
-    static System.Text.Json.JsonSerializerOptions JsonOptions => new() { WriteIndented = true, PropertyNameCaseInsensitive = true };
+    static JsonSerializerOptions JsonOptions => new() { WriteIndented = true, PropertyNameCaseInsensitive = true };
 
     public static string Save(BenchmarkResult result)
     {

@@ -52,12 +52,12 @@ namespace IxleRen.Services
             {
                 using var searcher = new ManagementObjectSearcher(wql);
                 using var collection = searcher.Get();
-                foreach (ManagementObject manageObj in collection)
+                foreach (ManagementObject device in collection)
                 {
-                    using (manageObj)
+                    using (device)
                     {
-                        var pnp = (manageObj["PNPDeviceID"]?.ToString() ?? "").Trim();
-                        var name = (manageObj["Name"]?.ToString() ?? "").Trim();
+                        var pnp = (device["PNPDeviceID"]?.ToString() ?? "").Trim();
+                        var name = (device["Name"]?.ToString() ?? "").Trim();
                         // The video query has no PCI filter in WQL, so non-PCI ids are dropped
                         // here.
                         if (!pnp.StartsWith(@"PCI\", StringComparison.OrdinalIgnoreCase)) continue;

@@ -157,7 +157,7 @@ public static class ShareCardService
         metricsPanel.Child = metricsStack;
         stack.Children.Add(metricsPanel);
 
-        stack.Children.Add(AppendFooter(muted, iconAccent));
+        stack.Children.Add(BuildFooter(muted, iconAccent));
 
         card.Child = stack;
         return RenderAndCopy(card, 760, "G-Score-Benchmark");
@@ -268,13 +268,13 @@ public static class ShareCardService
         grid.Children.Add(rightCol);
 
         stack.Children.Add(grid);
-        stack.Children.Add(AppendFooter(muted, iconAccent));
+        stack.Children.Add(BuildFooter(muted, iconAccent));
 
         card.Child = stack;
         return RenderAndCopy(card, 820, "G-Score-Specs");
     }
 
-    private static UIElement AppendFooter(Brush muted, Brush accent)
+    private static UIElement BuildFooter(Brush muted, Brush accent)
     {
         var footer = new Grid { Margin = new Thickness(0, 14, 0, 0) };
         footer.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -382,8 +382,8 @@ public static class ShareCardService
 
         // The fallback must be a colour string ColorConverter can parse, or this throws. It is
         // frozen because it is created fresh on each call and never changed.
-        var fb = new SolidColorBrush((Color)ColorConverter.ConvertFromString(fallbackHex));
-        fb.Freeze();
-        return fb;
+        var fallback = new SolidColorBrush((Color)ColorConverter.ConvertFromString(fallbackHex));
+        fallback.Freeze();
+        return fallback;
     }
 }
