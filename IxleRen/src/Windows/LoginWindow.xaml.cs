@@ -135,19 +135,19 @@ public partial class LoginWindow : Window
                 if (_closed) return;
 
                 var poll = await AccountService.PollDeviceLoginAsync(code);
-                // The first and third values must be non-empty. The second is passed on as
-                // returned.
+                // The access token and the user id must be non-empty. The refresh token is passed
+                // on as returned.
                 if (poll is { } tokens &&
-                    !string.IsNullOrEmpty(tokens.Item1) &&
-                    !string.IsNullOrEmpty(tokens.Item3))
+                    !string.IsNullOrEmpty(tokens.access) &&
+                    !string.IsNullOrEmpty(tokens.userId))
                 {
                     // Best-effort cleanup; never block login completion on this request.
                     _ = AccountService.DeleteDeviceLoginAsync(code);
 
                     var (finishOk, finishErr) = await AccountService.CompleteDeviceLoginAsync(
-                        tokens.Item1,
-                        tokens.Item2,
-                        tokens.Item3);
+                        tokens.access,
+                        tokens.refresh,
+                        tokens.userId);
                     if (finishOk)
                     {
                         if (!_closed)
